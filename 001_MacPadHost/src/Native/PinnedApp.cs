@@ -1,0 +1,3 @@
+namespace MacPad.Host.Native;
+
+public sealed record PinnedApp(string Name, string ShortcutPath, string TargetPath);
