@@ -29,6 +29,17 @@ public static class Framing
     public const int MaximumFrameLength = 160 * 1024 * 1024;
     public const int MaximumUnauthenticatedFrameLength = 64 * 1024;
 
+    public static byte[] EncodeReliable<M>(M message) where M : IWireMessage
+        => EncodeReliableRaw(M.Channel, M.MessageType, 0, Payload(message));
+
+    /// <summary>The message's payload, without any header.</summary>
+    internal static byte[] Payload<M>(M message) where M : IWireMessage
+    {
+        var writer = new ByteWriter();
+        message.EncodePayload(writer);
+        return writer.ToArray();
+    }
+
     public static byte[] EncodeReliableRaw(ChannelId channel, MessageType type, ushort flags, byte[] payload)
     {
         var writer = new ByteWriter(payload.Length + BodyHeaderBytes + 4);

@@ -18,7 +18,7 @@ public static class VideoSliceFlags
     public const byte RecoveryPoint = 0x04;
 }
 
-public enum VideoClientClass { ModernTablet, A12XTablet, LegacyTablet, Phone }
+public enum VideoClientClass { ModernTablet, A12XTablet, LegacyTablet, Phone, PhysicalPad }
 public enum VideoLinkKind { LanWired, LanWireless, RelayDirect, RelayUdp, RelayWebSocket }
 public enum VideoResolutionTier { Constrained, Balanced, Native, Sharp }
 
@@ -65,6 +65,7 @@ public enum MicStatusReason : ushort
     TypelessNotRunning = 3,
     UnsupportedHost = 4,
     Generic = 5,
+    Unknown = 6,
 }
 
 public enum MicStatusState : byte
@@ -73,4 +74,5 @@ public enum MicStatusState : byte
     Ready = 1,
     Active = 2,
     Error = 3,
+    Starting = 4,
 }

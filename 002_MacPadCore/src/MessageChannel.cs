@@ -40,6 +40,32 @@ public sealed class MessageChannel
     /// <summary>Pre-session bytes (version negotiation); never encrypted.</summary>
     public void SendRawReliable(byte[] data) => _transport.SendReliable(data);
 
+    /// <summary>
+    /// Frames a message by its channel and type, sealed with the cipher once it is set. Messages on
+    /// an unreliable channel go as datagrams while the transport has a datagram lane, else reliably.
+    /// </summary>
+    public void Send<M>(M message) where M : IWireMessage
+    {
+        var payload = Framing.Payload(message);
+        lock (_sendLock)
+        {
+            var cipher = Cipher;
+            if (!M.Channel.IsReliable() && _transport.SupportsDatagrams)
+            {
+                if (cipher != null) payload = cipher.Seal(payload, SessionCipher.Stream.Datagram);
+                _transport.SendDatagram(Framing.EncodeDatagramRaw(M.Channel, M.MessageType, payload));
+                return;
+            }
+            ushort flags = 0;
+            if (cipher != null)
+            {
+                payload = cipher.Seal(payload);
+                flags = FrameFlags.Encrypted;
+            }
+            _transport.SendReliable(Framing.EncodeReliableRaw(M.Channel, M.MessageType, flags, payload));
+        }
+    }
+
     private void HandleReliable(byte[] data)
     {
         if (_receiveFailed) return;

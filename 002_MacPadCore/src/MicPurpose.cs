@@ -7,6 +7,7 @@ public enum MicPurpose : byte
 {
     Meeting = 1,
     Dictation = 2,
+    Forward = 3,
 }
 
 /// <summary>

@@ -74,7 +74,7 @@ public sealed class PairingStateMachine
     /// protocol mismatch.</summary>
     public List<PairingEvent> Receive(FrameHeader header, ByteReader reader)
     {
-        if (_finished || header.Channel != Channel.Reliable) return new List<PairingEvent>();
+        if (_finished || !header.Channel.IsReliable()) return new List<PairingEvent>();
         try
         {
             switch (header.Type)

@@ -167,6 +167,9 @@ public enum HostNoticeCode : ushort
     EncoderRestarted = 6,
     CaptureBackendDegraded = 7,
     AudioUnavailable = 8,
+    DisplayLocked = 9,
+    NoConnection = 10,
+    VideoUnavailable = 11,
 }
 
 public enum HostNoticeSeverity : byte
@@ -174,6 +177,7 @@ public enum HostNoticeSeverity : byte
     Info = 0,
     Warning = 1,
     Error = 2,
+    Blocking = 3,
 }
 
 public enum HostNoticeAction : ushort

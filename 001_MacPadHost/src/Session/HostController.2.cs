@@ -28,7 +28,7 @@ public sealed partial class HostController
     private void ActiveRelayState(MessageChannel channel, TransportState s)
     {
         Log.Line($"active relay state: {s.Kind} {s.Reason}");
-        if (s.Kind != TransportStateKind.Lost && s.Kind != TransportStateKind.Stopped) return;
+        if (s.Kind != TransportStateKind.Failed && s.Kind != TransportStateKind.Cancelled) return;
         _activeRelayChannel = null;
         _activeRelayTransport = null;
         if (_active == Origin.Relay) EndSession(s.Reason ?? s.Kind.ToString(), keepVideoWarm: true);
@@ -40,7 +40,7 @@ public sealed partial class HostController
     private void PendingRelayState(MessageChannel channel, TransportState s)
     {
         Log.Line($"pending relay state: {s.Kind} {s.Reason}");
-        if (s.Kind != TransportStateKind.Lost && s.Kind != TransportStateKind.Stopped) return;
+        if (s.Kind != TransportStateKind.Failed && s.Kind != TransportStateKind.Cancelled) return;
         ClearPendingRelaySession(stop: false, reopen: true);
     }
 
@@ -142,7 +142,7 @@ public sealed partial class HostController
                     BeginPendingPairingLocked(isRelay: true);
                 }
                 else
-                { _pendingRelayChannel?.Send(new SessionBusy(_clientName, SameClient: true)); }
+                { _pendingRelayChannel?.Send(new SessionBusy(_clientName, allowTakeover: true)); }
                 return;
             case MessageType.TakeoverSession:
                 TakeoverSession? takeover = SafeDecode(() => TakeoverSession.Decode(reader));
@@ -406,7 +406,7 @@ public sealed partial class HostController
                 HandleHello(origin, reader);
                 break;
             case MessageType.RequestKeyframe:
-                RequestKeyframe? manualRequest = SafeDecode(() => RequestKeyframe.Decode(reader)) ?? new RequestKeyframe(KeyframeRequestReason.Manual);
+                RequestKeyframe? manualRequest = SafeDecode(() => RequestKeyframe.Decode(reader)) ?? new RequestKeyframe(KeyframeRequestReason.Loss);
                 if (KeyframeRequestPolicy.CountsAsLoss(manualRequest.Reason))
                     NoteKeyframeRequestLocked();
                 else {
@@ -425,7 +425,7 @@ public sealed partial class HostController
                 if (icons is null) break;
                 SendAppIconsAsync(icons.AppIds);
                 break;
-            case MessageType.ControlState:
+            case MessageType.RequestVideoRecovery:
                 NoteKeyframeRequestLocked();
                 if (RestartEncoderForKeyframeLocked()) break;
                 QueueKeyframeRequest();
@@ -473,7 +473,7 @@ public sealed partial class HostController
                         _clipboardSequenceBeforeCopy = WindowsClipboardBridge.SequenceNumber;
                         _injector.CopySelection();
                     }
-                    else if (command.Action == ClipboardCommandAction.ReadCurrent)
+                    else if (command.Action == ClipboardCommandAction.Read)
                     {
                         _pendingClipboard = null;
                         uint? sequenceBeforeReadCommand = _clipboardSequenceBeforeCopy;
@@ -579,7 +579,7 @@ public sealed partial class HostController
                 _injector.ApplyText(text.Text);
                 NoteInputActivity();
                 break;
-            case MessageType.RequestAppList:
+            case MessageType.RequestRunningApps:
                 SendRunningAppsAsync();
                 SendDisplayList();
                 break;

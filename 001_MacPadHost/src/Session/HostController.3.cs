@@ -214,7 +214,7 @@ public sealed partial class HostController
                 if (attemptedConsoleMove && moved && recoveryCompleted && !requestElevation && !forceConsoleMove)
                     OnUserNotice?.Invoke("已将 Windows 桌面转到本机控制台以便 iPad 采集画面；本机屏幕现在会显示该桌面。");
                 if (attemptedConsoleMove && moved && recoveryCompleted)
-                    NotifyDeck(HostNoticeSeverity.Information, HostNoticeCode.HostRecovered,
+                    NotifyDeck(HostNoticeSeverity.Info, HostNoticeCode.MovedToConsole,
                         "已将 Windows 桌面转到本机控制台；本机屏幕现在会显示该桌面，画面即将恢复。");
                 if (requireConsoleSettled && !recoveryCompleted)
                 {
@@ -225,18 +225,18 @@ public sealed partial class HostController
                           "12 秒内稳定；" +
                           "视频和输入已安全暂停。请确认显示器/虚拟显示驱动已启用后，从托盘再次修复。";
                     SetStatus(message);
-                    NotifyDeck(HostNoticeSeverity.Warning, HostNoticeCode.None, message);
+                    NotifyDeck(HostNoticeSeverity.Warning, HostNoticeCode.Generic, message);
                 }
                 else if (attemptedConsoleMove && !moved)
                 {
                     SetStatus("RDP 已断开，但无法自动转到 Console。请从托盘运行“修复断开的 RDP / 无头会话”并允许管理员授权。");
-                    NotifyDeck(HostNoticeSeverity.Warning, HostNoticeCode.None,
+                    NotifyDeck(HostNoticeSeverity.Warning, HostNoticeCode.Generic,
                         $"无法把 Windows 会话转到本机控制台（{detail}）。请在电脑上从托盘运行“修复断开的 RDP / 无头会话”并允许管理员授权。");
                 }
                 else if (total == 0)
                 {
                     SetStatus("未检测到显示器。此电脑需要安装虚拟显示器驱动或连接 HDMI 虚拟显示器。");
-                    NotifyDeck(HostNoticeSeverity.Warning, HostNoticeCode.None,
+                    NotifyDeck(HostNoticeSeverity.Warning, HostNoticeCode.Generic,
                         "电脑上没有检测到显示器，无法采集画面；需要安装虚拟显示器驱动或连接 HDMI 虚拟显示器。");
                 }
                 else if (enableExtendedDesktopAfterConsole && extendedDesktopResult != null)

@@ -356,7 +356,7 @@ public sealed partial class HostController
         if (_externalDisplay1080p && (_focusMode is { Enabled: true } || captureSourceIsWindow))
             viewport = ExternalDisplayVideoPolicy.EncodedViewport(viewport, CurrentVideoContentViewport());
         ActiveChannel?.Send(new DisplayGeometry((ushort)_encodeWidth, (ushort)_encodeHeight,
-                1f, _monitors.Count > 1, viewport, CaptureSourceIsWindow: captureSourceIsWindow));
+                1f, _monitors.Count > 1, viewport, captureSourceIsWindow: captureSourceIsWindow));
     }
 
     private void HandleWindowControl(WindowControlAction action)
@@ -447,10 +447,10 @@ public sealed partial class HostController
         bool allowLocalEvents = !_displayRecoveryCaptureSuspended;
         switch (header.Type)
         {
-            case MessageType.KeyEvent:
+            case MessageType.Key:
                 if (SafeDecode(() => KeyEvent.Decode(reader)) is { } key && allowLocalEvents)
                 {
-                    if (key.KeyId is KeyId.MediaBrightnessDown or KeyId.MediaBrightnessUp)
+                    if (key.KeyId is KeyId.BrightnessDown or KeyId.BrightnessUp)
                     {
                         if (key.Down && !_sessionLocked)
                         {
@@ -461,7 +461,7 @@ public sealed partial class HostController
                                     monitor?.HMonitor ?? IntPtr.Zero,
                                     monitor?.IsVirtual ?? false,
                                     monitor?.IsRemote ?? false),
-                                key.KeyId == KeyId.MediaBrightnessUp ? 1 : -1);
+                                key.KeyId == KeyId.BrightnessUp ? 1 : -1);
                         }
                     }
                     else _injector.ApplyKey(key);

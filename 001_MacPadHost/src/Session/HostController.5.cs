@@ -38,7 +38,7 @@ public sealed partial class HostController
             {
                 _framesSinceKeyFrame++;
             }
-            var frameType = keyframe ? VideoFrameType.KeyFrame : VideoFrameType.Delta;
+            var frameType = keyframe ? VideoFrameType.Key : VideoFrameType.Delta;
             long timeNow = Environment.TickCount64;
             // The first frame out clears the no-connection notice.
             if (_firstFrameSentTick == 0)
@@ -416,16 +416,16 @@ public sealed partial class HostController
                         !HeadlessDesktop.IsDisconnectedRemoteSession;
         if (!captured)
         {
-            ClearHostNoticeLocked(HostNoticeCode.CaptureOverRdp);
+            ClearHostNoticeLocked(HostNoticeCode.CapturingRdpSession);
             return;
         }
         // Logged once when the notice first shows, not on every repeat.
-        if (!_notices.IsShowing(HostNoticeCode.CaptureOverRdp))
+        if (!_notices.IsShowing(HostNoticeCode.CapturingRdpSession))
         {
             Log.Line("capturing a live RDP session (frame rate, DDA, brightness and resolution " +
                      "limited); offering the console move to the deck");
         }
-        SendHostNoticeLocked(HostNoticeSeverity.Warning, HostNoticeCode.CaptureOverRdp,
+        SendHostNoticeLocked(HostNoticeSeverity.Warning, HostNoticeCode.CapturingRdpSession,
             "正通过远程桌面（RDP）会话采集画面：帧率、显卡采集、亮度和分辨率调节都受限。" +
             "切到本机控制台可解除限制，但会断开当前的远程桌面连接。",
             HostNoticeAction.MoveToConsole);
@@ -441,12 +441,12 @@ public sealed partial class HostController
         }
         if (adaptive.CaptureDegraded)
         {
-            SendHostNoticeLocked(HostNoticeSeverity.Warning, HostNoticeCode.CaptureDegraded,
+            SendHostNoticeLocked(HostNoticeSeverity.Warning, HostNoticeCode.CaptureBackendDegraded,
                 "屏幕采集已降级为兼容模式（" + adaptive.BackendDescription + "），画面可能更慢或更模糊；稍后会自动尝试恢复。");
         }
         else
         {
-            ClearHostNoticeLocked(HostNoticeCode.CaptureDegraded);
+            ClearHostNoticeLocked(HostNoticeCode.CaptureBackendDegraded);
         }
     }
 
@@ -463,7 +463,7 @@ public sealed partial class HostController
         }
         if (action.Action == HostNoticeAction.MoveToConsole)
         {
-            if (_notices.IsCurrent(HostNoticeCode.CaptureOverRdp, action.NoticeId))
+            if (_notices.IsCurrent(HostNoticeCode.CapturingRdpSession, action.NoticeId))
             {
                 Log.Line($"deck ({_clientName}) asked to move the Windows session to the console");
                 SetStatus("iPad 请求切到本机控制台；当前 RDP 连接可能会断开。");
@@ -504,7 +504,7 @@ public sealed partial class HostController
             if (!_reliableVideoFallback.ShouldSend(
                 pacerGeneration,
                 datagram.FrameId,
-                datagram.FrameType == VideoFrameType.KeyFrame,
+                datagram.FrameType == VideoFrameType.Key,
                 live.SupportsDatagrams,
                 live.ReliableBacklogBytes))
             {

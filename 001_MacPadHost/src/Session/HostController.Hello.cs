@@ -62,7 +62,7 @@ public sealed partial class HostController
     private HelloAck MakeHelloAck(ushort udpPort, uint capabilities = AdvertisedCapabilities)
     {
         bool highFrameRateEligible = capabilities != 0 && HighFrameRateEligibleLocked;
-        return new HelloAck(CurrentDisplayCount, CodecSet.HevcAndH264CabacCapable, (ushort)1920, (ushort)1080, highFrameRateEligible ? (byte)60 : (byte)30, udpPort, (ushort)15, "PC", capabilities);
+        return new HelloAck(CurrentDisplayCount, CodecSet.Hevc | CodecSet.H264, (ushort)1920, (ushort)1080, highFrameRateEligible ? (byte)60 : (byte)30, udpPort, (ushort)15, "PC", capabilities);
     }
 
     private PairingStateMachine NewResponderLocked(Origin origin)
@@ -183,7 +183,7 @@ public sealed partial class HostController
 
     private string NotePairingFailureLocked(PairFailureReason reason, Origin origin)
     {
-        if (reason == PairFailureReason.Locked)
+        if (reason == PairFailureReason.LockedOut)
         {
             int remaining = (int)Math.Ceiling(_pairingLimiter.RemainingLockTime(MonotonicNow).TotalSeconds);
             return $"Pairing refused: locked for {remaining}s after repeated wrong PINs";

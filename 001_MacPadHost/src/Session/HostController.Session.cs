@@ -387,7 +387,7 @@ public sealed partial class HostController
     }
 
     private static VideoLinkKind LinkKindFor(Origin origin) =>
-        origin == Origin.Lan ? VideoLinkKind.Lan : VideoLinkKind.Internet;
+        origin == Origin.Lan ? VideoLinkKind.LanWireless : VideoLinkKind.RelayWebSocket;
 
     private bool HighFrameRateNegotiated =>
         HighFrameRatePolicy.Negotiated(_clientCapabilities, AdvertisedCapabilities);
@@ -520,13 +520,13 @@ public sealed partial class HostController
             if (blockedProcess == null)
             {
                 SetStatus(PairedStatusText());
-                ClearHostNoticeLocked(HostNoticeCode.ElevatedForeground);
+                ClearHostNoticeLocked(HostNoticeCode.InputBlockedByElevatedWindow);
                 return;
             }
             var target = blockedProcess.Length == 0 ? "当前窗口" : blockedProcess;
             SetStatus(target + " 以管理员身份运行，普通权限的 MacPad Host 无法向它输入。");
             OnUserNotice?.Invoke(target + " 以管理员身份运行，iPad 的键盘和点击不会送达该窗口。请在托盘菜单启用“以管理员身份开机自启动”并重新登录，或以管理员身份运行 MacPad Host。");
-            SendHostNoticeLocked(HostNoticeSeverity.Warning, HostNoticeCode.ElevatedForeground,
+            SendHostNoticeLocked(HostNoticeSeverity.Warning, HostNoticeCode.InputBlockedByElevatedWindow,
                 target + " 以管理员身份运行，iPad 的键盘和点击不会送达该窗口。请在电脑上以管理员身份运行 MacPad Host（托盘菜单可启用“以管理员身份开机自启动”）。",
                 HostNoticeAction.None);
         }

@@ -227,7 +227,7 @@ public sealed partial class HostController {
         catch { _lanListener?.Stop(); _lanListener = new TcpHostListener(0); _lanListener.OnAccept = AcceptLan; _lanListener.Start(); }
       }
       if (_mdns is null) {
-        var ad = new HostAdvertisement(Environment.MachineName, "PC", HostPairState.Unpaired, _store.Fingerprint);
+        var ad = new HostAdvertisement(Environment.MachineName, "PC", HostPairState.Required, _store.Fingerprint);
         _mdns = new MdnsAdvertiser(Environment.MachineName, _lanListener.Port, ad.TxtDictionary());
         _mdns.Start();
       }
@@ -288,7 +288,7 @@ public sealed partial class HostController {
           newListener.Start();
         }
         var advertisement = new HostAdvertisement(
-          Environment.MachineName, "PC", HostPairState.Unpaired, _store.Fingerprint);
+          Environment.MachineName, "PC", HostPairState.Required, _store.Fingerprint);
         newMdns = new MdnsAdvertiser(Environment.MachineName, newListener.Port,
           advertisement.TxtDictionary());
         newMdns.Start();
@@ -376,7 +376,7 @@ public sealed partial class HostController {
     channel.OnMessage = (h, r) => { lock (_gate) if (_pendingChannel == channel) PendingMessage(h, r); };
     channel.OnState = s => { lock (_gate) {
       if (_pendingChannel != channel) return;
-      if (s.Kind is TransportStateKind.Failed or TransportStateKind.Closed) ClearPendingSession();
+      if (s.Kind is TransportStateKind.Failed or TransportStateKind.Cancelled) ClearPendingSession();
     }};
     _pendingTimeoutTimer?.Dispose();
     _pendingTimeoutTimer = new Timer(_ => { lock (_gate) if (_pendingChannel == channel) ClearPendingSession(stop: true); }, null, 45_000, Timeout.Infinite);
@@ -477,7 +477,7 @@ public sealed partial class HostController {
   }
 
   void LanState(TransportState s) {
-    if (s.Kind is TransportStateKind.Failed or TransportStateKind.Closed) {
+    if (s.Kind is TransportStateKind.Failed or TransportStateKind.Cancelled) {
       Log.Line($"LAN session state: {s.Kind} {s.Reason}");
       var channel = _lanChannel; _lanChannel = null; _lanTcp = null;
       channel?.Stop();
@@ -528,7 +528,7 @@ public sealed partial class HostController {
       else BeginPendingRelaySession(channel, transport);
       break;
     case TransportStateKind.Failed:
-    case TransportStateKind.Closed:
+    case TransportStateKind.Cancelled:
       _relayChannel = null;
       _relayTransport = null;
       _relayRegistrationOpenedTick = 0;

@@ -12,10 +12,10 @@ internal static class KeyframeRequestPolicy
     internal const long PeriodicKeyFrameOverdueToleranceMs = 500;
 
     internal static bool CountsAsLoss(KeyframeRequestReason reason) =>
-        reason == KeyframeRequestReason.DecoderFaultRecovery;
+        reason == KeyframeRequestReason.Loss;
 
     internal static bool MayRestartEncoder(KeyframeRequestReason reason) =>
-        reason == KeyframeRequestReason.DecoderFaultRecovery;
+        reason == KeyframeRequestReason.Loss;
 
     internal static bool PeriodicKeyFrameIsImminent(
         long nowMs,
