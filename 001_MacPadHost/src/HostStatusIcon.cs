@@ -12,9 +12,9 @@ namespace MacPad.Host;
 /// one.
 internal static class HostStatusIcon
 {
-    internal static Icon Load(bool lightInk)
+    internal static Icon Load(bool useLightInk)
     {
-        var resource = "MacPad.Host.HostStatus-" + (lightInk ? "light" : "dark") + ".ico";
+        var resource = "MacPad.Host.HostStatus-" + (useLightInk ? "light" : "dark") + ".ico";
         using var stream = typeof(HostStatusIcon).Assembly.GetManifestResourceStream(resource)
             ?? throw new InvalidOperationException("Missing Host status icon: " + resource);
         using var icon = new Icon(stream, SystemInformation.SmallIconSize);

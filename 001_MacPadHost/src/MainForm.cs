@@ -362,10 +362,10 @@ internal sealed class MainForm : Form
 
         menu.Items.Add("修复断开的 RDP / 无头会话", null, (_, _) =>
             _controller?.RecoverDisplayEnvironment(
-                reconnectRemote: true,
-                restartDisplayStack: true,
+                moveRemoteSessionToConsole: true,
+                requestElevation: true,
                 reason: "manual tray action",
-                force: true));
+                forceConsoleMove: true));
         ToolStripMenuItem autoConsoleMoveItem = new("RDP 断开后自动转到本机控制台（仅 iPad 使用中）")
         {
             CheckOnClick = true,
@@ -946,7 +946,7 @@ internal sealed class MainForm : Form
 
     private void OnDisplaySettingsChanged(object? sender, EventArgs e)
     {
-        _controller?.RecoverDisplayEnvironment(reconnectRemote: false, restartDisplayStack: false, reason: "display settings changed");
+        _controller?.RecoverDisplayEnvironment(moveRemoteSessionToConsole: false, requestElevation: false, reason: "display settings changed");
     }
 
     private void OnSessionSwitch(object? sender, SessionSwitchEventArgs e)
@@ -976,8 +976,8 @@ internal sealed class MainForm : Form
             HeadlessDesktop.ConfirmCurrentSessionRemoteDisconnect();
         }
         _controller?.RecoverDisplayEnvironment(
-            reconnectRemote: e.Reason == SessionSwitchReason.RemoteDisconnect,
-            restartDisplayStack: false,
+            moveRemoteSessionToConsole: e.Reason == SessionSwitchReason.RemoteDisconnect,
+            requestElevation: false,
             reason: $"session {e.Reason}");
     }
 

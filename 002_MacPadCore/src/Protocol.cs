@@ -57,6 +57,7 @@ public enum MessageType : byte
     // audio right now (virtual device installed? Typeless present/running?).
     // Never sent Android → Windows.
     MicStatus = 47,
+    DatagramLaneRequest = 48,
     Key = 64,
     MouseButton = 65,
     ScrollPhase = 66,

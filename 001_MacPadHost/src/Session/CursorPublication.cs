@@ -1,6 +1,6 @@
 namespace MacPad.Host.Session;
 
-internal readonly record struct CursorSample(
+internal record struct CursorSample(
     float X, float Y, bool Visible, uint LastAppliedInputSeq);
 
 // Pure identity and ordering rules for the cursor side channel. It has no

@@ -31,7 +31,7 @@ public sealed partial class HostController
             {
                 var orphanedChannel = _lanChannel; _lanChannel = null; _lanTcp = null;
                 if (orphanedChannel != null) orphanedChannel.Stop();
-                ClearPendingSession(force: true);
+                ClearPendingSession(stop: true);
             }
             RebuildRelayRegistrationLocked(reason);
             networkRebuildRequired = SystemRecoveryPolicy.NeedsDisplayRecovery(reason) ||
@@ -578,8 +578,8 @@ public sealed partial class HostController
             _focusRelayoutPending = false;
             _focusPointerCenteredWindow = IntPtr.Zero;
             RestoreFocusedWindowPlacements();
-            ClearFocusCropLocked(sendIfChanged: true);
-            SendGeometry(VideoViewport.Fullscreen, overrideActive: false);
+            ClearFocusCropLocked(restart: true);
+            SendGeometry(VideoViewport.Fullscreen, captureSourceIsWindow: false);
             return;
         }
         _focusWindow = WindowManager.Foreground();

@@ -345,7 +345,7 @@ public sealed partial class HostController
         if (!_externalDisplay1080p || _selectedDisplay < 0 || _selectedDisplay >= _monitors.Count)
             return VideoViewport.Fullscreen;
         var monitor = PointerRegionLocked(_monitors[_selectedDisplay]);
-        var mac = new FocusSize(monitor.W, monitor.H);
+        var mac = new FocusSize(monitor.Width, monitor.Height);
         return ExternalDisplayVideoPolicy.ContentViewport(mac);
     }
 

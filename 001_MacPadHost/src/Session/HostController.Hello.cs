@@ -500,7 +500,7 @@ public sealed partial class HostController
         ScheduleRelayOpen(100);
         if (HeadlessDesktop.IsDisconnectedRemoteSession)
         {
-            RecoverDisplayEnvironment(switchConsole: true, ensureVirtualDisplay: false, "deck connected to disconnected RDP session", rdpShadowEligible: false, false);
+            RecoverDisplayEnvironment(moveRemoteSessionToConsole: true, requestElevation: false, "deck connected to disconnected RDP session", forceConsoleMove: false, false);
         }
     }
 
@@ -577,7 +577,7 @@ public sealed partial class HostController
                 Interlocked.Exchange(ref _lastVideoFrameTick, 0L);
                 SetStatus("RDP 会话已断开；正在尝试转到本机 Console。");
                 SendHostNoticeLocked(HostNoticeSeverity.Warning, HostNoticeCode.VideoUnavailable, "电脑的远程桌面（RDP）会话已断开，画面暂时不可用；正在尝试转到本机控制台。");
-                RecoverDisplayEnvironment(switchConsole: true, ensureVirtualDisplay: false, "deck requested video in disconnected RDP session", rdpShadowEligible: false, false);
+                RecoverDisplayEnvironment(moveRemoteSessionToConsole: true, requestElevation: false, "deck requested video in disconnected RDP session", forceConsoleMove: false, false);
                 return;
             }
             NoteRdpCaptureLocked();
@@ -691,7 +691,7 @@ public sealed partial class HostController
     {
         PreferVirtualDisplay();
         SetStatus("正在切换到本机 Console 并启用 iPad 独立显示；当前 RDP 连接可能会断开。");
-        RecoverDisplayEnvironment(switchConsole: true, ensureVirtualDisplay: true, "independent display requested", rdpShadowEligible: true, true);
+        RecoverDisplayEnvironment(moveRemoteSessionToConsole: true, requestElevation: true, "independent display requested", forceConsoleMove: true, true);
     }
 
     private void RefreshMonitors()

@@ -125,7 +125,7 @@ public sealed partial class HostController
     private uint _activeVideoFormatGeneration;
     private MacPad.Core.Clipboard? _pendingClipboard;
     private uint? _clipboardSequenceBeforeCopy;
-    private uint _clipboardCopyGeneration;
+    private int _clipboardCopyGeneration;
     private uint _clipboardOperationGeneration;
     private bool _clipboardLocalPasteWaitActive;
     private int _queuedLocalPasteCount;

@@ -107,13 +107,13 @@ public sealed partial class HostController {
         ReviewHighFrameRateLocked(now);
       }
       if (recoverConsole) {
-        RecoverDisplayEnvironment(forceProjection: true, reason: "RDP disconnected");
+        RecoverDisplayEnvironment(moveRemoteSessionToConsole: true, reason: "RDP disconnected");
       }
     }, null, 5000, 5000);
     if (HeadlessDesktop.IsDisconnectedRemoteSession) {
       // Recovery is attempted only after local listeners/relay are live.
       RecoverDisplayEnvironment(
-        forceProjection: true, reason: "host started in disconnected RDP session");
+        moveRemoteSessionToConsole: true, reason: "host started in disconnected RDP session");
     }
   }
 
@@ -192,7 +192,7 @@ public sealed partial class HostController {
       }
       Log.Line($"Windows secure desktop locked={locked}");
       if (!locked) {
-        ClearHostNoticeLocked();
+        ClearHostNoticeLocked(HostNoticeCode.DisplayLocked);
         return;
       }
       _displayWakeRecovery.Complete();
@@ -368,7 +368,7 @@ public sealed partial class HostController {
   }
 
   void BeginPendingSession(TcpTransport transport) {
-    ClearPendingRelaySession(stop: true);
+    ClearPendingRelaySession(stop: true, reopen: false);
     ClearPendingSession(stop: true);
     _pendingTcp = transport;
     var channel = new MessageChannel(transport);
@@ -402,7 +402,7 @@ public sealed partial class HostController {
       if (pendingHello == null) return;
       if (pendingHello.ProtocolRevision != 15) {
         // Fail closed before any persisted state or mDNS/QR refresh. mDNS is only discovery.
-        _pendingChannel?.Send(MakeHelloAck(0, unpairEpoch: 0));
+        _pendingChannel?.Send(MakeHelloAck(0, capabilities: 0));
         var stale = _pendingTcp;
         ClearPendingSession();
         if (stale != null) CloseSoon(stale, FlushCloseDelayMs);

@@ -1,6 +1,6 @@
 namespace MacPad.Host.Session;
 
-internal readonly record struct VideoCaptureProfile(
+internal record struct VideoCaptureProfile(
     int Width,
     int Height,
     int Fps,

@@ -1,3 +1,4 @@
+using System.Windows.Forms;
 using MacPad.Host.Session;
 
 namespace MacPad.Host.Updates;
