@@ -291,7 +291,7 @@ public sealed partial class HostController
         }
         _relayUdpLane?.Stop();
         StopRelayLaneWatchdogLocked();
-        RelayUdpLane lane = new RelayUdpLane("relay.macpad.example", 7443, token);
+        RelayUdpLane lane = new RelayUdpLane(RelayConfig.UdpTargetHost, RelayConfig.UdpPort, token);
         RelayDatagramLaneHealth health = new RelayDatagramLaneHealth(Environment.TickCount64);
         long generation = ++_relayLaneGeneration;
         _relayUdpLane = lane;

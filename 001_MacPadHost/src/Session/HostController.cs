@@ -489,7 +489,7 @@ public sealed partial class HostController {
     if (_stopping) return;
     CancelRelayReopenLocked();
     if (_relayChannel != null || _pendingRelayChannel != null || _pendingChannel != null) return;
-    var transport = new RelayTransport("wss://macpad.example/relay",
+    var transport = new RelayTransport(RelayConfig.Url,
       RelayTransport.RelayRole.Host, _store.Fingerprint);
     transport.HelloSigner = RelayHelloSigning.IdentitySigner(_store.Identity);
     transport.OnHelloRejected = rejection => OnRelayHelloRejected(transport, rejection);
