@@ -328,7 +328,7 @@ public sealed class RelayTransport : ITransport
     }
 
     /// <summary>The failure string, naming the measured gap when the relay reported its own clock.</summary>
-    internal static string RejectionReason(RelayHelloRejection rejection, long localTime)
+    public static string RejectionReason(RelayHelloRejection rejection, long localTime)
     {
         string reason = $"relay rejected hello: {RelayHelloSigning.VerdictCode(rejection.Verdict)} ({rejection.Message})";
         if (rejection.ClockOffsetSeconds(localTime) is { } offset)

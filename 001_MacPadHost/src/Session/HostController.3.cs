@@ -1,7 +1,5 @@
 using System.Net.Sockets;
 using MacPad.Core;
-using MacPad.Host.Audio;
-using MacPad.Host.Capture;
 using MacPad.Host.Input;
 using MacPad.Host.Native;
 using MacPad.Host.Video;

@@ -9,11 +9,11 @@ public sealed partial class HostController
     private void ProcessHello(Origin origin, Hello hello)
     {
         MessageChannel? channel = ChannelFor(origin);
-        if (hello.ProtocolRevision != Versions.Protocol)
+        if (hello.ProtocolRevision != ProtocolRevision.Current)
         {
             _clientName = string.IsNullOrEmpty(hello.ClientName) ? "deck" : hello.ClientName;
             channel?.Send(MakeHelloAck(0, 0));
-            SetStatus($"Protocol mismatch: {_clientName} uses v{hello.ProtocolRevision}, this host expects v{Versions.Protocol}. Update both apps.");
+            SetStatus($"Protocol mismatch: {_clientName} uses v{hello.ProtocolRevision}, this host expects v{ProtocolRevision.Current}. Update both apps.");
             return;
         }
         InstallSessionFromHelloLocked(origin, hello);

@@ -2,8 +2,6 @@ using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Threading;
 using MacPad.Core;
-using MacPad.Host.Capture;
-using MacPad.Host.Encode;
 using MacPad.Host.Input;
 using MacPad.Host.Native;
 using MacPad.Host.Video;
@@ -543,7 +541,7 @@ public sealed partial class HostController {
     lock (_gate) {
       if (_stopping || _relayTransport != transport) return;
       _relayHelloRejected = true;
-      var status = RelayHelloRejectionPolicy.StatusText(
+      var status = RelayTransport.RejectionReason(
         rejection, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
       Log.Line($"relay hello rejected: {RelayHelloSigning.VerdictCode(rejection.Verdict)} " +
                $"({rejection.Message}); next registration in 30s");

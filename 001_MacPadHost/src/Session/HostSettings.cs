@@ -29,7 +29,7 @@ public sealed class HostSettings
     internal void SetSleepPreventionMode(SleepPreventionMode mode)
     {
         SleepPrevention = CapturePowerPolicy.RawValue(mode);
-        PreventComputerSleep = mode != SleepPreventionMode.AllowSleep;
+        PreventComputerSleep = mode != SleepPreventionMode.SystemDefault;
     }
 
     public string FocusCropEncoding { get; set; } = "relay";
