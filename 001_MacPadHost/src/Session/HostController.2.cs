@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Threading;
 using MacPad.Core;
-using MacPad.Host.Capture;
 using MacPad.Host.Input;
 using MacPad.Host.Platform;
 using MacPad.Host.Services;
@@ -639,6 +638,34 @@ public sealed partial class HostController
     }
 
     private MessageChannel? ChannelFor(Origin origin) => origin == Origin.Lan ? _lanChannel : _activeRelayChannel;
+
+    /// <summary>The session is still live: the host is not stopping and a deck is active.</summary>
+    private bool GenerationGate() => !_stopping && _active != Origin.None;
+
+    /// <summary>Clipboard content only ever travels encrypted.</summary>
+    private bool CipherGate() => _cipher is not null;
+
+    /// <summary>
+    /// Answers a clipboard read. A file goes to the complete-file transfer on the thread pool, so sealing up
+    /// to 100 MB never holds the session gate.
+    /// </summary>
+    private void SendClipboardAsync(Clipboard contents, MessageChannel? replyChannel)
+    {
+        if (contents.Mime != ClipboardPolicy.FileMime)
+        {
+            if (CipherGate()) replyChannel?.Send(contents);
+            return;
+        }
+        _clipboardFiles = contents;
+        var policy = CompleteFileTransferService.PayloadPolicy.Relay(_activeRelayTransport is RelayTransport);
+        _ = Task.Run(() => CompleteFileTransferService.Send(replyChannel, GenerationGate, CipherGate, policy, ref _clipboardFiles));
+    }
+
+    /// <summary>Runs work handed back from other threads on the thread pool under the session gate.</summary>
+    private sealed class GateDispatcher(object gate)
+    {
+        public Task InvokeAsync(Action action) => Task.Run(() => { lock (gate) action(); });
+    }
 
     private void HandleHello(Origin origin, ByteReader reader)
     {

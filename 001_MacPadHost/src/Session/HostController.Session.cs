@@ -129,6 +129,8 @@ public sealed partial class HostController
     private uint _clipboardOperationGeneration;
     private bool _clipboardLocalPasteWaitActive;
     private int _queuedLocalPasteCount;
+    private MacPad.Core.Clipboard? _clipboardFiles;
+    private readonly GateDispatcher _mainDispatcher;
     private int _selectedDisplay;
     private string? _currentDisplayStableKey;
     private string? _preferredDisplayStableKey;
@@ -213,6 +215,7 @@ public sealed partial class HostController
         _relayCode = PairingCrypto.RandomPairingCode();
         _relayPin = PairingCrypto.NormalizePairingCode(_relayCode);
         _lanPin = PairingCrypto.RandomPin();
+        _mainDispatcher = new GateDispatcher(_gate);
         _pacer = new VideoSendPacer(SendVideoDatagram);
         _tailRetransmitTimer = new System.Threading.Timer(OnTailRetransmitTimer, null, Timeout.Infinite, Timeout.Infinite);
         _injector.SetElevatedForegroundListener(OnElevatedForegroundChanged);
