@@ -1,0 +1,93 @@
+using System.Runtime.InteropServices;
+
+namespace MacPad.Host.Native;
+
+/// <summary>
+/// Reads a region of the screen through GDI to tell a desktop that really is black from a capture
+/// backend that only delivers black.
+/// </summary>
+internal static class DesktopContentProbe
+{
+    private const uint SRCCOPY = 0x00CC0020;
+    private const uint DIB_RGB_COLORS = 0;
+
+    /// <summary>False when the region could not be read; otherwise <paramref name="contentSeen"/> tells whether any pixel is not black.</summary>
+    public static bool TryDetectContent(int x, int y, int width, int height, out bool contentSeen)
+    {
+        contentSeen = false;
+        if (width <= 0 || height <= 0) return false;
+        nint screen = GetDC(0);
+        if (screen == 0) return false;
+        nint memory = CreateCompatibleDC(screen);
+        nint bitmap = CreateCompatibleBitmap(screen, width, height);
+        try
+        {
+            if (memory == 0 || bitmap == 0) return false;
+            nint previous = SelectObject(memory, bitmap);
+            bool copied = BitBlt(memory, 0, 0, width, height, screen, x, y, SRCCOPY);
+            SelectObject(memory, previous);
+            if (!copied) return false;
+            var header = new BITMAPINFOHEADER
+            {
+                biSize = Marshal.SizeOf<BITMAPINFOHEADER>(),
+                biWidth = width,
+                biHeight = -height,
+                biPlanes = 1,
+                biBitCount = 32
+            };
+            var pixels = new int[width * height];
+            if (GetDIBits(memory, bitmap, 0, (uint)height, pixels, ref header, DIB_RGB_COLORS) != height) return false;
+            contentSeen = Array.Exists(pixels, pixel => (pixel & 0x00FFFFFF) != 0);
+            return true;
+        }
+        finally
+        {
+            if (bitmap != 0) DeleteObject(bitmap);
+            if (memory != 0) DeleteDC(memory);
+            ReleaseDC(0, screen);
+        }
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct BITMAPINFOHEADER
+    {
+        public int biSize;
+        public int biWidth;
+        public int biHeight;
+        public ushort biPlanes;
+        public ushort biBitCount;
+        public uint biCompression;
+        public uint biSizeImage;
+        public int biXPelsPerMeter;
+        public int biYPelsPerMeter;
+        public uint biClrUsed;
+        public uint biClrImportant;
+    }
+
+    [DllImport("user32.dll")]
+    private static extern nint GetDC(nint window);
+
+    [DllImport("user32.dll")]
+    private static extern int ReleaseDC(nint window, nint dc);
+
+    [DllImport("gdi32.dll")]
+    private static extern nint CreateCompatibleDC(nint dc);
+
+    [DllImport("gdi32.dll")]
+    private static extern nint CreateCompatibleBitmap(nint dc, int width, int height);
+
+    [DllImport("gdi32.dll")]
+    private static extern nint SelectObject(nint dc, nint obj);
+
+    [DllImport("gdi32.dll")]
+    private static extern bool BitBlt(nint destination, int x, int y, int width, int height, nint source, int sourceX, int sourceY, uint rop);
+
+    [DllImport("gdi32.dll")]
+    private static extern int GetDIBits(nint dc, nint bitmap, uint start, uint lines, [Out] int[] bits, ref BITMAPINFOHEADER info, uint usage);
+
+    [DllImport("gdi32.dll")]
+    private static extern bool DeleteObject(nint obj);
+
+    [DllImport("gdi32.dll")]
+    private static extern bool DeleteDC(nint dc);
+}
