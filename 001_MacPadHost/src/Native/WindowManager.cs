@@ -158,13 +158,7 @@ internal static class WindowManager
     {
         try
         {
-            string fullPath = Path.GetFullPath(shortcutPath);
-            if (!string.Equals(Path.GetDirectoryName(fullPath), PinnedFolder, StringComparison.OrdinalIgnoreCase)
-                || !fullPath.EndsWith(".lnk", StringComparison.OrdinalIgnoreCase) || !File.Exists(fullPath))
-            {
-                return false;
-            }
-            using Process? process = Process.Start(new ProcessStartInfo(fullPath) { UseShellExecute = true });
+            using Process? process = Process.Start(new ProcessStartInfo(shortcutPath) { UseShellExecute = true });
             return true;
         }
         catch (Exception ex)
