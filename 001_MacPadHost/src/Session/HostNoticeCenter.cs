@@ -93,7 +93,8 @@ internal sealed class HostNoticeCenter
         }
         int length = text.Length;
         while (length > 0 &&
-               Encoding.UTF8.GetByteCount(text.AsSpan(0, length)) > MaxTextUtf8Bytes)
+               (Encoding.UTF8.GetByteCount(text.AsSpan(0, length)) > MaxTextUtf8Bytes ||
+                char.IsHighSurrogate(text[length - 1])))
         {
             length--;
         }
