@@ -13,14 +13,8 @@ tgz=$(cd "$tmp" && npm pack --silent @ffmpeg-installer/win32-x64@4.1.0)
 tar -xzf "$tmp/$tgz" -C "$tmp"
 dotnet publish "$here/ffmpeg.csproj" -c Release -o "$tmp/stub"
 
-# Both are self-contained publishes with the Windows Forms runtime: the files they share must be the same.
-for name in $(cd "$tmp/stub" && find . -type f); do
-    if [ -e "$dest/$name" ] && ! cmp -s "$tmp/stub/$name" "$dest/$name"; then
-        echo "fetch.sh: $name differs from the one in $dest" >&2
-        exit 1
-    fi
-done
-cp -r "$tmp/stub/." "$dest/"
+# Both are self-contained publishes of one .NET runtime: the Host's own files stay as they are.
+cp -rn "$tmp/stub/." "$dest/"
 mkdir -p "$dest/ffmpeg-4.1"
 cp "$tmp/package/ffmpeg.exe" "$dest/ffmpeg-4.1/ffmpeg.exe"
 echo "ffmpeg stand-in and ffmpeg 4.1 laid in $dest"

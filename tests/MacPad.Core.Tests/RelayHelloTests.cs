@@ -42,14 +42,19 @@ public class RelayHelloTests
         Assert.Equal(verdict is RelayHelloVerdict.Signed or RelayHelloVerdict.Unsigned, RelayHelloSigning.IsAccepted(actual));
     }
 
-    [Fact]
-    public void RelayRejectionCarriesItsVerdictAndClock()
+    [Theory]
+    [InlineData("""{"event":"error","code":"clockSkew","message":"clock skew","now":1000}""",
+        "relay rejected hello: clockSkew (clock skew) local clock is 400s ahead of the relay")]
+    [InlineData("""{"event":"error","code":"clockSkew","now":1800}""",
+        "relay rejected hello: clockSkew (clockSkew) local clock is 400s behind the relay")]
+    [InlineData("""{"event":"error","code":"badSignature","message":"bad signature","now":1000}""",
+        "relay rejected hello: badSignature (bad signature)")]
+    [InlineData("""{"event":"error","code":"signed"}""", null)]
+    [InlineData("""{"event":"error","message":"room full"}""", null)]
+    public void The_relay_refusal_the_host_shows_names_the_code_and_any_clock_gap(string relayEvent, string? shown)
     {
-        using var json = JsonDocument.Parse("""{"event":"error","code":"clockSkew","now":1750000400}""");
-
-        var rejection = RelayHelloRejection.Parse(json.RootElement)!.Value;
-
-        Assert.Equal(RelayHelloVerdict.ClockSkew, rejection.Verdict);
-        Assert.Equal(-400, rejection.ClockOffsetSeconds(Now));
+        using var document = JsonDocument.Parse(relayEvent);
+        var rejection = RelayHelloRejection.Parse(document.RootElement);
+        Assert.Equal(shown, rejection is { } r ? RelayTransport.RejectionReason(r, localTime: 1400) : null);
     }
 }

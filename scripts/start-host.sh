@@ -1,0 +1,18 @@
+#!/usr/bin/env bash
+# Starts MacPad Host, a Windows program, under Wine: publishes it self-contained for win-x64 into
+# publish/host, lays the ffmpeg stand-in beside it (stubs/ffmpeg/fetch.sh), maps the Windows UI
+# fonts a fresh Wine prefix lacks onto Debian's, and runs it on $DISPLAY, or on a new Xvfb display
+# when none is set. Arguments go to MacPadHost.exe (e.g. --tray).
+set -euo pipefail
+root=$(cd "$(dirname "$0")/.." && pwd)
+out="$root/publish/host"
+dotnet publish "$root/001_MacPadHost" -c Release -r win-x64 --self-contained -o "$out"
+[ -e "$out/ffmpeg-4.1/ffmpeg.exe" ] || "$root/stubs/ffmpeg/fetch.sh" "$out"
+export WINEDEBUG="${WINEDEBUG:--all}"
+for pair in "Segoe UI=WenQuanYi Micro Hei" "Consolas=WenQuanYi Micro Hei Mono" "Microsoft Sans Serif=WenQuanYi Micro Hei"; do
+    wine reg add 'HKCU\Software\Wine\Fonts\Replacements' /v "${pair%%=*}" /d "${pair#*=}" /f >/dev/null
+done
+if [ -n "${DISPLAY:-}" ]; then
+    exec wine "$out/MacPadHost.exe" "$@"
+fi
+exec xvfb-run -a -s "-screen 0 1920x1080x24" wine "$out/MacPadHost.exe" "$@"
