@@ -67,7 +67,13 @@ internal sealed class DisplayResolutionController
         out DisplayResolutionChange? pending,
         out string? error)
     {
-        lock (_gate) return TryBeginChangeCore(deviceName, width, height, out pending, out error);
+        lock (_gate)
+        {
+            var earlier = _pending;
+            if (TryBeginChangeCore(deviceName, width, height, out pending, out error)) return true;
+            if (_pending != earlier) Complete(_pending!);
+            return false;
+        }
     }
 
     private bool TryBeginChangeCore(
