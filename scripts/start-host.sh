@@ -9,6 +9,9 @@ out="$root/publish/host"
 dotnet publish "$root/001_MacPadHost" -c Release -r win-x64 --self-contained -o "$out"
 [ -e "$out/ffmpeg-4.1/ffmpeg.exe" ] || "$root/stubs/ffmpeg/fetch.sh" "$out"
 export WINEDEBUG="${WINEDEBUG:--all}"
+# Under Wine 8 the runtime's write-xor-execute mapping of generated code ends the Host within minutes
+# ("Internal CLR error" in DynamicResolver+DestroyScout.Finalize); without it the Host keeps running.
+export DOTNET_EnableWriteXorExecute=0
 for pair in "Segoe UI=WenQuanYi Micro Hei" "Consolas=WenQuanYi Micro Hei Mono" "Microsoft Sans Serif=WenQuanYi Micro Hei"; do
     wine reg add 'HKCU\Software\Wine\Fonts\Replacements' /v "${pair%%=*}" /d "${pair#*=}" /f >/dev/null
 done
