@@ -9,6 +9,9 @@ out="$root/publish/host"
 dotnet publish "$root/001_MacPadHost" -c Release -r win-x64 --self-contained -o "$out"
 [ -e "$out/ffmpeg-4.1/ffmpeg.exe" ] || "$root/stubs/ffmpeg/fetch.sh" "$out"
 export WINEDEBUG="${WINEDEBUG:--all}"
+# Under Wine the runtime's write-xor-execute code mapping breaks freeing collected dynamic methods
+# (System.Text.Json accessors): the Host dies with "Internal CLR error" in DynamicResolver.DestroyScout.
+export DOTNET_EnableWriteXorExecute=0
 for pair in "Segoe UI=WenQuanYi Micro Hei" "Consolas=WenQuanYi Micro Hei Mono" "Microsoft Sans Serif=WenQuanYi Micro Hei"; do
     wine reg add 'HKCU\Software\Wine\Fonts\Replacements' /v "${pair%%=*}" /d "${pair#*=}" /f >/dev/null
 done
