@@ -447,6 +447,7 @@ internal sealed class MainForm : Form
         AddStackRow(stack, MakeSidebarItem("◔  睡眠与锁屏"));
         AddStackRow(stack, MakeSidebarItem("↻  更新"));
         AddStackRow(stack, MakeSidebarItem("ⓘ  关于"));
+        stack.ResumeLayout(false);
         sidebar.Controls.Add(stack);
         return sidebar;
     }
@@ -526,6 +527,7 @@ internal sealed class MainForm : Form
         };
         AddStackRow(stack, heading);
         AddStackRow(stack, sub);
+        stack.ResumeLayout(false);
         return stack;
     }
 
