@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using static MacPad.Host.Native.Win32;
 
 namespace MacPad.Host.Native;
 
@@ -48,28 +49,6 @@ internal static class DesktopContentProbe
         }
     }
 
-    [StructLayout(LayoutKind.Sequential)]
-    private struct BITMAPINFOHEADER
-    {
-        public int biSize;
-        public int biWidth;
-        public int biHeight;
-        public ushort biPlanes;
-        public ushort biBitCount;
-        public uint biCompression;
-        public uint biSizeImage;
-        public int biXPelsPerMeter;
-        public int biYPelsPerMeter;
-        public uint biClrUsed;
-        public uint biClrImportant;
-    }
-
-    [DllImport("user32.dll")]
-    private static extern nint GetDC(nint window);
-
-    [DllImport("user32.dll")]
-    private static extern int ReleaseDC(nint window, nint dc);
-
     [DllImport("gdi32.dll")]
     private static extern nint CreateCompatibleDC(nint dc);
 
@@ -81,12 +60,6 @@ internal static class DesktopContentProbe
 
     [DllImport("gdi32.dll")]
     private static extern bool BitBlt(nint destination, int x, int y, int width, int height, nint source, int sourceX, int sourceY, uint rop);
-
-    [DllImport("gdi32.dll")]
-    private static extern int GetDIBits(nint dc, nint bitmap, uint start, uint lines, [Out] int[] bits, ref BITMAPINFOHEADER info, uint usage);
-
-    [DllImport("gdi32.dll")]
-    private static extern bool DeleteObject(nint obj);
 
     [DllImport("gdi32.dll")]
     private static extern bool DeleteDC(nint dc);

@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using MacPad.Core.Windows;
+using static MacPad.Host.Native.Win32;
 
 namespace MacPad.Host.Native;
 
@@ -218,9 +219,6 @@ internal static class HeadlessDesktop
             CloseDesktop(desktop);
         }
     }
-
-    [DllImport("user32.dll")]
-    private static extern int GetSystemMetrics(int index);
 
     [DllImport("kernel32.dll")]
     private static extern uint WTSGetActiveConsoleSessionId();

@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using MacPad.Core;
+using static MacPad.Host.Native.Win32;
 
 namespace MacPad.Host.Native;
 
@@ -301,15 +302,6 @@ internal static class Monitors
 
     [DllImport("dxgi.dll")]
     private static extern int CreateDXGIFactory(ref Guid riid, out IDXGIFactory factory);
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct RECT
-    {
-        public int Left;
-        public int Top;
-        public int Right;
-        public int Bottom;
-    }
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     private struct MONITORINFOEX

@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using System.Text;
 using MacPad.Host.Session;
+using static MacPad.Host.Native.Win32;
 
 namespace MacPad.Host.Native;
 
@@ -377,15 +378,6 @@ internal static class WindowManager
             return frame;
         }
         return GetWindowRect(hWnd, out RECT rect) ? rect : null;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct RECT
-    {
-        public int Left;
-        public int Top;
-        public int Right;
-        public int Bottom;
     }
 
     [StructLayout(LayoutKind.Sequential)]
