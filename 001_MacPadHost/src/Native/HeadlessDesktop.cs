@@ -161,7 +161,12 @@ internal static class HeadlessDesktop
             $"连接状态={stateName}，远程桌面标志={(remote ? "是" : "否")}");
     }
 
-    private static int CurrentSessionId()
+    // A process never changes session.
+    private static readonly int s_sessionId = ReadSessionId();
+
+    private static int CurrentSessionId() => s_sessionId;
+
+    private static int ReadSessionId()
     {
         using Process current = Process.GetCurrentProcess();
         return current.SessionId;

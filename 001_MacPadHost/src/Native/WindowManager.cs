@@ -308,7 +308,7 @@ internal static class WindowManager
     {
         var buffer = new char[1024];
         uint size = (uint)buffer.Length;
-        return Win32.QueryFullProcessImageNameW(process, 0, buffer, ref size) ? new string(buffer, 0, (int)size) : "";
+        return QueryFullProcessImageNameW(process, 0, buffer, ref size) ? new string(buffer, 0, (int)size) : "";
     }
 
     /// <summary>Visible, titled, unowned top-level windows that are not tool windows, topmost first.</summary>
@@ -469,4 +469,7 @@ internal static class WindowManager
 
     [DllImport("dwmapi.dll")]
     private static extern int DwmGetWindowAttribute(nint hWnd, int attribute, out int value, int size);
+
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    private static extern bool QueryFullProcessImageNameW(nint process, uint flags, char[] buffer, ref uint size);
 }

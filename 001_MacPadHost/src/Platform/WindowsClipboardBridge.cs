@@ -13,8 +13,7 @@ namespace MacPad.Host.Platform;
 
 /// <summary>
 /// Moves clipboard contents between Windows and the deck's <see cref="Clipboard"/> messages. The clipboard is
-/// touched only on one STA thread that keeps pumping messages, since Windows sends the clipboard's owner
-/// messages while other programs copy; waiting and the completions run on the thread pool.
+/// touched only on one STA thread with a message loop; waiting and the completions run on the thread pool.
 /// </summary>
 internal static class WindowsClipboardBridge
 {
@@ -176,7 +175,8 @@ internal static class WindowsClipboardBridge
                     break;
                 case ClipboardPolicy.PngMime:
                 case ClipboardPolicy.JpegMime:
-                    using (var image = new Bitmap(new MemoryStream(contents.Payload)))
+                    using (var stream = new MemoryStream(contents.Payload))
+                    using (var image = new Bitmap(stream))
                     {
                         data.SetImage(new Bitmap(image));
                     }

@@ -1,4 +1,3 @@
-using System.Text;
 using MacPad.Core;
 using MacPad.Host.Session;
 
@@ -18,8 +17,7 @@ internal static class CompleteFileTransferService
 
     /// <summary>
     /// Takes the pending transfer out of <paramref name="files"/> and sends it while the session and its
-    /// cipher still hold. A payload over the protocol's limit is replaced by the notice telling the deck
-    /// the limit. False when nothing was pending.
+    /// cipher still hold. False when nothing was pending.
     /// </summary>
     public static bool Send(MessageChannel? channel, Func<bool> generationGate, Func<bool> cipherGate,
         PayloadPolicy policy, ref Clipboard? files)
@@ -27,12 +25,8 @@ internal static class CompleteFileTransferService
         Clipboard? pending = Interlocked.Exchange(ref files, null);
         if (pending is null) return false;
         if (channel is null || !generationGate() || !cipherGate()) return true;
-        Clipboard message = pending.Payload.Length <= ClipboardPolicy.MaximumBytes(pending.Mime)
-            ? pending
-            : new Clipboard(ClipboardPolicy.ErrorMime, Encoding.UTF8.GetBytes(ClipboardPolicy.HostLocalFileNotice),
-                pending.TransferId);
-        channel.Send(message);
-        Log.Line($"clipboard file sent over {(policy.RelayLink ? "relay" : "LAN")}: {message.Mime}, {message.Payload.Length} bytes");
+        channel.Send(pending);
+        Log.Line($"clipboard file sent over {(policy.RelayLink ? "relay" : "LAN")}: {pending.Payload.Length} bytes");
         return true;
     }
 }

@@ -516,7 +516,7 @@ public sealed partial class HostController
                         WindowsClipboardBridge.Install(
                             contents,
                             () => _active == Origin.Lan ? _lanChannel is not null : _activeRelayChannel is not null,
-                            available =>
+                            available => _ = _mainDispatcher.InvokeAsync(() =>
                             {
                                 if (operation != _clipboardOperationGeneration) return;
                                 if (available)
@@ -528,7 +528,7 @@ public sealed partial class HostController
                                     { _injector.PasteClipboard(); return; }
                                 }
                                 pasteChannel?.Send(new ClipboardResult(command.TransferId, available));
-                            });
+                            }));
                     }
                     else if (command.Action == ClipboardCommandAction.Paste)
                     {
@@ -548,7 +548,7 @@ public sealed partial class HostController
                         _clipboardLocalPasteWaitActive = true;
                         _queuedLocalPasteCount = 1;
                         MessageChannel? sourceChannel = ActiveChannel;
-                        WindowsClipboardBridge.AfterCopySettles(sequenceBeforeCopy, () =>
+                        WindowsClipboardBridge.AfterCopySettles(sequenceBeforeCopy, () => _ = _mainDispatcher.InvokeAsync(() =>
                         {
                             if (copyGeneration != _clipboardCopyGeneration ||
                                 operation != _clipboardOperationGeneration ||
@@ -563,7 +563,7 @@ public sealed partial class HostController
                             _queuedLocalPasteCount = 0;
                             for (int i = 0; i < queuedPastes && GenerationGate(); ++i)
                                 _injector.PasteClipboard();
-                        });
+                        }));
                     }
                     break;
                 }
