@@ -10,7 +10,6 @@ namespace MacPad.Host.Native;
 internal static class DesktopContentProbe
 {
     private const uint SRCCOPY = 0x00CC0020;
-    private const uint DIB_RGB_COLORS = 0;
 
     /// <summary>False when the region could not be read; otherwise <paramref name="contentSeen"/> tells whether any pixel is not black.</summary>
     public static bool TryDetectContent(int x, int y, int width, int height, out bool contentSeen)
@@ -28,16 +27,7 @@ internal static class DesktopContentProbe
             bool copied = BitBlt(memory, 0, 0, width, height, screen, x, y, SRCCOPY);
             SelectObject(memory, previous);
             if (!copied) return false;
-            var header = new BITMAPINFOHEADER
-            {
-                biSize = Marshal.SizeOf<BITMAPINFOHEADER>(),
-                biWidth = width,
-                biHeight = -height,
-                biPlanes = 1,
-                biBitCount = 32
-            };
-            var pixels = new int[width * height];
-            if (GetDIBits(memory, bitmap, 0, (uint)height, pixels, ref header, DIB_RGB_COLORS) != height) return false;
+            if (ReadPixels(bitmap, width, height) is not { } pixels) return false;
             contentSeen = Array.Exists(pixels, pixel => (pixel & 0x00FFFFFF) != 0);
             return true;
         }
