@@ -170,7 +170,7 @@ public enum HostNoticeCode : ushort
     AudioUnavailable = 8,
     DisplayLocked = 9,
     NoConnection = 10,
-    VideoUnavailable = 11,
+    VideoUnavailable = NoConnection,
 }
 
 public enum HostNoticeSeverity : byte

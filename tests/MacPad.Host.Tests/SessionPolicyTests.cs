@@ -179,6 +179,19 @@ public class HostNoticeTests
         Assert.Null(center.PrepareClear(HostNoticeCode.DisplayLocked));
     }
 
+    [Fact]
+    public void The_first_frames_no_connection_clear_takes_back_the_no_picture_notice()
+    {
+        var center = new HostNoticeCenter();
+        var shown = center.Prepare(HostNoticeSeverity.Warning, HostNoticeCode.VideoUnavailable, "Windows 已锁定",
+            HostNoticeAction.None, 1_000);
+
+        var cleared = center.PrepareClear(HostNoticeCode.NoConnection);
+
+        Assert.Equal(shown!.NoticeId, cleared?.NoticeId);
+        Assert.False(center.IsCurrent(HostNoticeCode.VideoUnavailable, shown.NoticeId));
+    }
+
     [Theory]
     [InlineData("", "a", 4095, 4096)]
     [InlineData("", "\u00e9", 2049, 2048)]
