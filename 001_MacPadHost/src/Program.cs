@@ -55,6 +55,7 @@ internal static class Program
         try { Process.GetCurrentProcess().PriorityClass = ProcessPriorityClass.AboveNormal; }
         catch { }
 
+        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         var form = new MainForm(startInTray);
