@@ -508,6 +508,7 @@ public sealed partial class HostController
                         Clipboard? contents = _pendingClipboard;
                         if (contents is null || contents.TransferId != command.TransferId)
                         {
+                            _pendingClipboard = null;
                             ActiveChannel?.Send(new ClipboardResult(command.TransferId, false, "目标电脑未收到完整剪贴板内容"));
                             break;
                         }

@@ -346,8 +346,8 @@ public sealed partial class HostController
             wait = Math.Min(1500, wait * 2);
         }
         if (_stopping) detail = "host is stopping";
-        else if (topologyObserved) detail += "; preferred virtual display was not confirmed before timeout; using stable Console fallback";
-        return !_stopping && topologyObserved;
+        else if (topologyObserved && stableSamples >= 2) detail += "; preferred virtual display was not confirmed before timeout; using stable Console fallback";
+        return !_stopping && topologyObserved && stableSamples >= 2;
     }
 
     private static bool IsUsableConsoleMonitor(MonitorInfo monitor) =>
