@@ -45,7 +45,11 @@ public sealed class MdnsAdvertiser
         string label = new(raw.Select(c => c == '.' ? '-' : c).ToArray());
         label = label.Trim();
         if (label.Length == 0) label = "Windows PC";
-        return label.Length <= 60 ? label : label[..60];
+        int length = label.Length;
+        while (length > 0 &&
+               (Encoding.UTF8.GetByteCount(label.AsSpan(0, length)) > 60 || char.IsHighSurrogate(label[length - 1])))
+            length--;
+        return label[..length];
     }
 
     public void Start()

@@ -167,7 +167,7 @@ public sealed class RelayTransport : ITransport
         get => _onReliableBytes;
         set
         {
-            _onReliableBytes = value;
+            lock (_stateLock) _onReliableBytes = value;
             FlushPending();
         }
     }
@@ -342,13 +342,15 @@ public sealed class RelayTransport : ITransport
     /// events. Without this queue a first frame that beats the assignment is silently dropped.
     /// </summary>
     private readonly List<byte[]> _pendingReliable = new();
+    /// <summary>Set while queued bytes are being handed over, so later bytes queue behind them.</summary>
+    private bool _flushing;
 
-    /// <summary>Hands bytes to the handler, or queues them until one is assigned.</summary>
+    /// <summary>Hands bytes to the handler, or queues them until one is assigned and earlier ones are handed over.</summary>
     private void DeliverReliable(byte[] data)
     {
         lock (_stateLock)
         {
-            if (_onReliableBytes is null)
+            if (_onReliableBytes is null || _flushing || _pendingReliable.Count > 0)
             {
                 _pendingReliable.Add(data);
                 return;
@@ -359,14 +361,19 @@ public sealed class RelayTransport : ITransport
 
     private void FlushPending()
     {
-        List<byte[]> buffered;
-        lock (_stateLock)
+        while (true)
         {
-            if (_onReliableBytes is null || _pendingReliable.Count == 0) return;
-            buffered = new List<byte[]>(_pendingReliable);
-            _pendingReliable.Clear();
+            List<byte[]> buffered;
+            lock (_stateLock)
+            {
+                _flushing = false;
+                if (_onReliableBytes is null || _pendingReliable.Count == 0) return;
+                _flushing = true;
+                buffered = new List<byte[]>(_pendingReliable);
+                _pendingReliable.Clear();
+            }
+            foreach (byte[] data in buffered) _onReliableBytes(data);
         }
-        foreach (byte[] data in buffered) _onReliableBytes(data);
     }
 
     /// <summary>

@@ -106,9 +106,9 @@ public sealed class VideoReassembler
 
     public Frame? Add(VideoDatagram datagram)
     {
-        // Drop slices for frames we already completed, so reorder alone can never decode a frame
-        // out of order.
-        if (_hasCompleted && datagram.FrameId <= _highestCompleted) return null;
+        // Drop slices for frames we already completed or that are older than the one being assembled,
+        // so reorder alone can never decode a frame out of order nor discard the newer partial frame.
+        if (_hasCompleted && datagram.FrameId <= _highestCompleted || datagram.FrameId < _partial?.FrameId) return null;
         if (_partial?.FrameId != datagram.FrameId)
         {
             if (_partial is { IsComplete: false }) NeedsKeyframe = true;

@@ -50,6 +50,17 @@ public class DiscoveryTests
         Assert.Subset(LanInterfaces.Current().Select(l => l.Address).ToHashSet(), records[1].Select(a => new IPAddress(a.Data)).ToHashSet());
     }
 
+    /// <summary>The 63-byte label limit counts UTF-8 bytes, so a long Chinese name is cut to whole
+    /// characters within it instead of making every answer fail to encode.</summary>
+    [Fact]
+    public void ALongNonAsciiInstanceNameIsCutToWholeCharactersWithinTheLabelLimit()
+    {
+        string name = string.Concat(Enumerable.Repeat("桌面电脑", 10));
+        List<(string Name, byte[] Data)> pointers =
+            Answers(new MdnsAdvertiser(name, 52999, []).BuildResponse(120, [IPAddress.Loopback]))[12];
+        Assert.Contains(pointers, r => ReadName(r.Data, 0).Name == name[..20] + "._macpad._tcp.local");
+    }
+
     static byte[] Name(string dotted) =>
         [.. dotted.Split('.').SelectMany(label => new[] { (byte)label.Length }.Concat(Encoding.UTF8.GetBytes(label))), 0];
 

@@ -3,6 +3,7 @@ namespace MacPad.Core.Tests;
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
+using System.Net.WebSockets;
 using System.Security.Cryptography;
 using MacPad.Core;
 
@@ -165,6 +166,48 @@ public class TransportTests
             Assert.Equal("reply"u8.ToArray(), buffer[..deck.Receive(buffer)]);
         }
         finally { lane.Stop(); }
+    }
+
+    /// <summary>A relay frame that arrives while frames queued before the handler are being handed over
+    /// waits its turn: the handler sees them in order and never runs twice at once.</summary>
+    [Fact]
+    public async Task RelayFramesQueuedBeforeTheHandlerAreHandedOverFirstAndOneAtATime()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var relay = new HttpListener();
+        relay.Prefixes.Add($"http://127.0.0.1:{port}/relay/");
+        relay.Start();
+        var transport = new RelayTransport($"ws://127.0.0.1:{port}/relay", RelayTransport.RelayRole.Deck, "room");
+        using var connected = new ManualResetEventSlim();
+        transport.OnState = s => { if (s.Kind == TransportStateKind.Ready) connected.Set(); };
+        transport.Start();
+        using var socket = (await (await relay.GetContextAsync()).AcceptWebSocketAsync(null)).WebSocket;
+        await socket.ReceiveAsync(new byte[4096], default);
+        await socket.SendAsync(new byte[] { 1 }, WebSocketMessageType.Binary, true, default);
+        await socket.SendAsync("""{"event":"connected"}"""u8.ToArray(), WebSocketMessageType.Text, true, default);
+        Assert.True(connected.Wait(Patience), "never connected");
+
+        var seen = new ConcurrentQueue<string>();
+        using var secondStarted = new ManualResetEventSlim();
+        using var secondEnded = new ManualResetEventSlim();
+        transport.OnReliableBytes = data =>
+        {
+            seen.Enqueue("start " + data[0]);
+            if (data[0] == 1)
+            {
+                socket.SendAsync(new byte[] { 2 }, WebSocketMessageType.Binary, true, default).Wait();
+                secondStarted.Wait(TimeSpan.FromMilliseconds(500));
+            }
+            else secondStarted.Set();
+            seen.Enqueue("end " + data[0]);
+            if (data[0] == 2) secondEnded.Set();
+        };
+        Assert.True(secondEnded.Wait(Patience), "second frame never handed over");
+        transport.Stop();
+        Assert.Equal(["start 1", "end 1", "start 2", "end 2"], seen);
     }
 
     static Socket UdpSocket()

@@ -61,5 +61,12 @@ public class VideoSliceTests
         Assert.Null(reassembler.Add(f2[1]));
         Assert.NotNull(reassembler.Add(f4[0]));
         Assert.False(reassembler.NeedsKeyframe);
+
+        var f5 = slicer.Slice([13, 14, 15, 16, 17], 5, VideoFrameType.Delta, 0);
+        var f6 = slicer.Slice([18, 19, 20, 21, 22], 6, VideoFrameType.Key, 0);
+        Assert.Null(reassembler.Add(f5[0]));
+        Assert.Null(reassembler.Add(f6[0]));
+        Assert.Null(reassembler.Add(f5[1]));
+        Assert.Equal([18, 19, 20, 21, 22], reassembler.Add(f6[1])!.Data);
     }
 }
