@@ -6,7 +6,7 @@
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 out="$root/publish/host"
-dotnet publish "$root/001_MacPadHost" -c Release -r win-x64 --self-contained -o "$out"
+dotnet publish "$root/MacPad.Host" -c Release -r win-x64 --self-contained -o "$out"
 [ -e "$out/ffmpeg-4.1/ffmpeg.exe" ] || "$root/stubs/ffmpeg/fetch.sh" "$out"
 export WINEDEBUG="${WINEDEBUG:--all}"
 # Under Wine the runtime's write-xor-execute code mapping breaks freeing collected dynamic methods

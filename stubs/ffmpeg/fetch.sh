@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Lays the ffmpeg stand-in (ffmpeg.exe) and the ffmpeg 4.1 it runs (ffmpeg-4.1/ffmpeg.exe, from npm)
 # beside a self-contained win-x64 publish of MacPad Host.
-#   dotnet publish 001_MacPadHost -c Release -r win-x64 --self-contained -o publish/host
+#   dotnet publish MacPad.Host -c Release -r win-x64 --self-contained -o publish/host
 #   stubs/ffmpeg/fetch.sh publish/host
 set -euo pipefail
 dest=$(realpath "${1:?usage: fetch.sh HOST_PUBLISH_DIR}")
