@@ -1,7 +1,3 @@
-using System.Buffers.Binary;
-using System.Security.Cryptography;
-using System.Text.Json;
-
 namespace MacPad.Core;
 
 public static class RelayConfig

@@ -1,7 +1,3 @@
-using System.Buffers.Binary;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 namespace MacPad.Core;
 
 public enum PairMode : byte
