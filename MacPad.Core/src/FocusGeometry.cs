@@ -47,12 +47,12 @@ public static class FocusGeometry
     /// portrait, height otherwise), bounded by the largest layout target.</summary>
     public static FocusSize TargetSize(FocusSize preview, FocusClientLayout layout) {
         FocusSize provisional = UnroundedTargetSize(preview, MaximumTargetFor(layout));
-        double minimumTargetHeight = layout == FocusClientLayout.PhonePortrait
+        double minimumScale = layout == FocusClientLayout.PhonePortrait
             ? PhonePortraitMinimumTargetWidth / provisional.Width : LayoutMinimumTargetHeight / provisional.Height;
 
-        return !(minimumTargetHeight > 1) ? RoundedEven(provisional)
-            : RoundedEven(AspectFit(new(provisional.Width * minimumTargetHeight,
-                provisional.Height * minimumTargetHeight), LargestLayoutTarget));
+        return !(minimumScale > 1) ? RoundedEven(provisional)
+            : RoundedEven(AspectFit(new(provisional.Width * minimumScale,
+                provisional.Height * minimumScale), LargestLayoutTarget));
     }
 
     private static FocusSize UnroundedTargetSize(FocusSize preview, FocusSize maximum) {

@@ -73,9 +73,9 @@ public static class LanInterfaces
     /// </summary>
     public static IReadOnlyList<LanInterfaceAddress> Advertisable(IEnumerable<LanInterfaceAddress> addresses)
     {
-        var positive = addresses.Where(IsUpIPv4).ToList();
-        var eligible = positive.Where(IsEligible).ToList();
-        var ranked = eligible.Count > 0 ? eligible : positive;
+        var upAddresses = addresses.Where(IsUpIPv4).ToList();
+        var eligible = upAddresses.Where(IsEligible).ToList();
+        var ranked = eligible.Count > 0 ? eligible : upAddresses;
         return ranked.Where(a => a.HasIPv4Gateway).Concat(ranked.Where(a => !a.HasIPv4Gateway)).ToList();
     }
 

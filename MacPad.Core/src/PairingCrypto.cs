@@ -125,7 +125,7 @@ public static class PairingCrypto
         return HmacSha256(sessionKey, data);
     }
 
-    public static bool Verify(byte[] tag, byte[] sessionKey, string pin, byte[] transcript) =>
+    public static bool VerifyConfirmationTag(byte[] tag, byte[] sessionKey, string pin, byte[] transcript) =>
         ConstantTimeEquals(tag, ConfirmationTag(sessionKey, pin, transcript));
 
     public static bool ConstantTimeEquals(byte[] a, byte[] b) =>

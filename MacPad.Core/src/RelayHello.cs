@@ -31,7 +31,7 @@ public readonly record struct RelayHelloRejection(
             || RelayHelloSigning.IsAccepted(verdict))
             return null;
 
-        var now = verdict == RelayHelloVerdict.ClockSkew
+        var relayTime = verdict == RelayHelloVerdict.ClockSkew
             && evt.TryGetProperty("now", out var n) &&
             n.ValueKind == JsonValueKind.Number &&
             n.TryGetInt64(out var t)
@@ -41,6 +41,6 @@ public readonly record struct RelayHelloRejection(
         var message = evt.TryGetProperty("message", out var m)
             && m.ValueKind == JsonValueKind.String
             ? m.GetString()! : co.GetString()!;
-        return new RelayHelloRejection(verdict, message, now);
+        return new RelayHelloRejection(verdict, message, relayTime);
     }
 }

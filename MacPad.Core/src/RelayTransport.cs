@@ -128,8 +128,8 @@ public static class RelayHelloSigning
 /// opaque frames with the single peer. The relay only ever sees ciphertext — it forwards bytes.
 /// </summary>
 /// <remarks>
-/// Frames travel as binary WebSocket messages, which preserve boundaries, so the LDJSON delimiter the
-/// TCP path needs is not used here. Events (registered / connected / peer-gone / error) arrive as
+/// Frames travel as binary WebSocket messages, each carrying the same length-prefixed frame as the
+/// TCP path. Events (registered / connected / peer-gone / error) arrive as
 /// text messages from the relay.
 /// </remarks>
 public sealed class RelayTransport : ITransport
