@@ -125,7 +125,7 @@ public sealed class RequestKeyframe : IWireMessage
             return new RequestKeyframe(KeyframeRequestReason.Loss);
 
         byte raw = r.GetU8();
-        return new RequestKeyframe(raw == 1
+        return new RequestKeyframe(raw == (byte)KeyframeRequestReason.Resync
             ? KeyframeRequestReason.Resync
             : KeyframeRequestReason.Loss);
     }
@@ -279,8 +279,7 @@ public sealed class RunningAppInfo
         w.PutString16(Name);
         w.PutString16(BundleIdentifier);
         w.PutBool(Active);
-        var iconBytes = IconPng ?? Array.Empty<byte>();
-        w.PutVarData16(iconBytes);
+        w.PutVarData16(IconPng ?? Array.Empty<byte>());
     }
 
     public static RunningAppInfo Decode(ByteReader r)
@@ -393,7 +392,7 @@ public sealed class WindowFocusMode : IWireMessage
         bool enabled = r.GetBool();
         ushort w = r.GetU16();
         ushort h = r.GetU16();
-        byte raw = r.Remaining >= 1 ? r.GetU8() : (byte)0;
+        byte raw = r.Remaining >= 1 ? r.GetU8() : (byte)WindowFocusClientOrientation.Unspecified;
         var clientOrientation = (WindowFocusClientOrientation)raw;
         if (clientOrientation != WindowFocusClientOrientation.Portrait &&
             clientOrientation != WindowFocusClientOrientation.Landscape)

@@ -19,7 +19,7 @@ public static class ExternalDisplayVideoPolicy
         {
             return new FocusRect(0, 0, Width, Height);
         }
-        double scale = Math.Min((double)Width / source.Width, (double)Height / source.Height);
+        double scale = Math.Min(Width / source.Width, Height / source.Height);
         double fittedWidth = Math.Max(2, Math.Floor(source.Width * scale / 2) * 2);
         double fittedHeight = Math.Max(2, Math.Floor(source.Height * scale / 2) * 2);
         return new FocusRect(

@@ -159,12 +159,12 @@ public sealed class FrameParser
         {
             throw WireException.FrameTooLarge(length, hardMaximum);
         }
-        if (_buffer.Count < 8)
+        if (_buffer.Count < Framing.ReliableHeaderBytes)
         {
             return false;
         }
         ushort flags = (ushort)((_buffer[6] << 8) | _buffer[7]);
-        int applicableLimit = (flags & 0x0001) != 0 ? MaximumEncryptedFrameLength : MaximumFrameLength;
+        int applicableLimit = (flags & FrameFlags.Encrypted) != 0 ? MaximumEncryptedFrameLength : MaximumFrameLength;
         if (length > applicableLimit)
         {
             throw WireException.FrameTooLarge(length, applicableLimit);

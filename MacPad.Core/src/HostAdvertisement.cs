@@ -12,7 +12,7 @@ public sealed class HostAdvertisement
     public HostPairState PairState;
     public string Fingerprint;
 
-    public HostAdvertisement(string hostName, string model, HostPairState pairState, string fingerprint, ushort protocolRevision = 15)
+    public HostAdvertisement(string hostName, string model, HostPairState pairState, string fingerprint, ushort protocolRevision = MacPad.Core.ProtocolRevision.Current)
     {
         ProtocolRevision = protocolRevision;
         HostName = hostName;

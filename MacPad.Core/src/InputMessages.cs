@@ -91,8 +91,7 @@ public sealed class ScrollPhaseEvent : IWireMessage
 
     public static ScrollPhaseEvent Decode(ByteReader r)
     {
-        byte raw = r.GetU8();
-        return new ScrollPhaseEvent((ScrollPhaseKind)raw, r.GetU32(),
+        return new ScrollPhaseEvent((ScrollPhaseKind)r.GetU8(), r.GetU32(),
             r.Remaining >= 1 && r.GetBool());
     }
 }

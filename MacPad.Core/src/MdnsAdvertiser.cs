@@ -34,7 +34,7 @@ public sealed class MdnsAdvertiser
         // 63-byte ceiling, and a '.' in there would split the name and let a
         // querier re-append ".local" to segments it was never registered as.
         var label = SanitizeLabel(instanceLabel);
-        _instanceName = label + "._macpad._tcp.local";
+        _instanceName = label + "." + ServiceDomain;
         _targetHost = SanitizeLabel(Environment.MachineName) + "-macpad.local";
         _port = port;
         _txt = txt;

@@ -6,8 +6,8 @@ namespace MacPad.Core;
 /// </summary>
 public sealed class MessageChannel
 {
-    private const int MaxSessionFrame = 160 * 1024 * 1024;
-    private const int MaxPreSessionFrame = 64 * 1024;
+    private const int MaxSessionFrame = Framing.MaximumFrameLength;
+    private const int MaxPreSessionFrame = Framing.MaximumUnauthenticatedFrameLength;
 
     private readonly ITransport _transport;
     private FrameParser _parser = new FrameParser(MaxSessionFrame, null);
@@ -126,7 +126,7 @@ public sealed class MessageChannel
 
     private void Deliver(FrameHeader header, ByteReader reader)
     {
-        var encrypted = (header.Flags & (byte)FrameFlags.Encrypted) != 0;
+        var encrypted = (header.Flags & FrameFlags.Encrypted) != 0;
         if (!encrypted)
         {
             // Pre-session (version negotiation): never interpreted once the stream is encrypted.

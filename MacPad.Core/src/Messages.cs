@@ -12,7 +12,7 @@ public sealed class Hello : IWireMessage
     public string ClientName;
     public uint Capabilities;
 
-    public Hello(string clientModel, string clientName, uint capabilities = 0, ushort protocolRevision = 15)
+    public Hello(string clientModel, string clientName, uint capabilities = 0, ushort protocolRevision = MacPad.Core.ProtocolRevision.Current)
     { ProtocolRevision = protocolRevision; ClientModel = clientModel; ClientName = clientName; Capabilities = capabilities; }
 
     public void EncodePayload(ByteWriter w)
@@ -40,7 +40,7 @@ public sealed class HelloAck : IWireMessage
     public string HostModel;        // optional capability; absent decodes as ""
     public uint Capabilities;       // optional bits
     public HelloAck(byte displayCount, CodecSet codecs, ushort maxWidth, ushort maxHeight, byte maxFps, ushort udpPort = 0,
-        ushort protocolRevision = 15, string hostModel = "", uint capabilities = 0)
+        ushort protocolRevision = MacPad.Core.ProtocolRevision.Current, string hostModel = "", uint capabilities = 0)
     { ProtocolRevision = protocolRevision; DisplayCount = displayCount; SupportedCodecs = codecs; MaxWidth = maxWidth; MaxHeight = maxHeight; MaxFps = maxFps; UdpPort = udpPort; HostModel = hostModel; Capabilities = capabilities; }
 
     public void EncodePayload(ByteWriter w)
@@ -281,7 +281,7 @@ public sealed class Clipboard : IWireMessage
         int maximum = ClipboardPolicy.MaximumBytes(mime);
         if (maximum == 0) { throw WireException.Invalid("clipboard mime"); }
         uint length = r.GetU32();
-        if (length > (uint)maximum) { throw WireException.Invalid("clipboard payload too large"); }
+        if (length > maximum) { throw WireException.Invalid("clipboard payload too large"); }
         return new(mime, r.GetBytes((int)length), transfer);
     }
 }

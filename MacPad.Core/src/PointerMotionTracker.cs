@@ -20,8 +20,8 @@ public sealed class PointerMotionTracker
         if (_receivedAny && unchecked((int)(motion.Seq - _lastSeq)) <= 0)
             return false;
 
-        double horizontal = (motion.TotalX - _lastX) / 256.0;
-        double vertical = (motion.TotalY - _lastY) / 256.0;
+        double horizontal = (motion.TotalX - _lastX) / PointerMotion.UnitsPerPoint;
+        double vertical = (motion.TotalY - _lastY) / PointerMotion.UnitsPerPoint;
         _receivedAny = true;
         _lastSeq = motion.Seq;
         _lastX = motion.TotalX;

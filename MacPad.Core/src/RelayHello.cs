@@ -25,14 +25,14 @@ public readonly record struct RelayHelloRejection(
         if (!evt.TryGetProperty("event", out var ev)
             || ev.ValueKind != JsonValueKind.String || ev.GetString() != "error")
             return null;
-        if (!evt.TryGetProperty("code", out var co) || co.ValueKind != JsonValueKind.String)
+        if (!evt.TryGetProperty(RelayHelloSigning.ErrorCodeField, out var co) || co.ValueKind != JsonValueKind.String)
             return null;
         if (RelayHelloSigning.VerdictFromCode(co.GetString()) is not { } verdict
             || RelayHelloSigning.IsAccepted(verdict))
             return null;
 
         var relayTime = verdict == RelayHelloVerdict.ClockSkew
-            && evt.TryGetProperty("now", out var n) &&
+            && evt.TryGetProperty(RelayHelloSigning.RelayTimeField, out var n) &&
             n.ValueKind == JsonValueKind.Number &&
             n.TryGetInt64(out var t)
             && t >= 0

@@ -49,7 +49,7 @@ public sealed class SessionCipher
     private static byte[] DeriveDirectionKey(byte[] key, string label)
         => HKDF.DeriveKey(System.Security.Cryptography.HashAlgorithmName.SHA256, key, 32, null, Encoding.UTF8.GetBytes(label));
 
-    public byte[] Seal(byte[] plaintext, Stream stream = 0)
+    public byte[] Seal(byte[] plaintext, Stream stream = Stream.Reliable)
     {
         var streamIndex = (int)stream;
         ulong counter;
@@ -76,7 +76,7 @@ public sealed class SessionCipher
     /// <exception cref="WireException">Invalid (bad lengths) or ReplayRejected
     /// (authentic but duplicate/stale counter — callers drop it).</exception>
     /// <exception cref="CryptographicException">Authentication failed (wrong key or tampered).</exception>
-    public byte[] Open(byte[] frame, Stream stream = 0)
+    public byte[] Open(byte[] frame, Stream stream = Stream.Reliable)
     {
         if (frame.Length < 8 + NonceLen + TagLen)
             throw WireException.Invalid("session frame too short");

@@ -128,12 +128,11 @@ public static class VideoQualityPolicy
             Math.Min(
                 bounds.Width / (double)sourceWidth,
                 bounds.Height / (double)sourceHeight));
-        var fitted = bounds with
+        return bounds with
         {
             Width = EvenFloor(sourceWidth * ratio),
             Height = EvenFloor(sourceHeight * ratio),
         };
-        return fitted;
     }
 
     private static bool IsRelay(VideoLinkKind link)

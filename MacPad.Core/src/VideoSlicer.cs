@@ -25,7 +25,7 @@ public sealed class VideoSlicer
         int total = accessUnit.Length;
         int count = Math.Max(1, (total + MaxPayload - 1) / MaxPayload);
         var output = new List<VideoDatagram>(count);
-        byte sliceFlags = (byte)(flags & ~1); // data slices never carry the parity flag
+        byte sliceFlags = (byte)(flags & ~VideoSliceFlags.Parity); // data slices never carry the parity flag
         for (int index = 0; index < count; index++)
         {
             int start = index * MaxPayload, end = Math.Min(start + MaxPayload, total);
@@ -49,7 +49,7 @@ public sealed class VideoSlicer
         int groupCount = (slices.Count + groupSize - 1) / groupSize;
         int totalPayload = 0;
         foreach (VideoDatagram slice in slices) totalPayload += slice.Payload.Length;
-        byte flags = (byte)(first.Flags | 1);
+        byte flags = (byte)(first.Flags | VideoSliceFlags.Parity);
         var output = new List<VideoDatagram>(groupCount);
         for (int groupIndex = 0; groupIndex < groupCount; groupIndex++)
         {

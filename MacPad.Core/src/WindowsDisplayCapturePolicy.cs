@@ -79,7 +79,7 @@ public static class WindowsDisplayCapturePolicy
             display.ReliableDdaAdapterIndex is not >= 0 ||
             display.ReliableDdaOutputIndex is not >= 0)
         {
-            return -1;
+            return GdiCaptureOutputIndex;
         }
 
         return display.ReliableDdaOutputIndex.Value;
@@ -100,8 +100,7 @@ public static class WindowsDisplayCapturePolicy
             hash *= 16777619;
         }
 
-        uint compact = hash;
-        return compact == 0 ? 1u : compact;
+        return hash == 0 ? 1u : hash;
     }
 
     private static int FindByStableKey(
