@@ -80,9 +80,7 @@ public sealed class TcpTransport : ITransport
         _sendQueue.CompleteAdding();
         try { _socket.Shutdown(SocketShutdown.Both); } catch { }
         try { _socket.Close(); } catch { }
-        {
-            while (_sendQueue.TryTake(out var b)) Interlocked.Add(ref _reliableBacklogBytes, -b.Length);
-        }
+        while (_sendQueue.TryTake(out var b)) Interlocked.Add(ref _reliableBacklogBytes, -b.Length);
     }
 
     public void SendReliable(byte[] data)
