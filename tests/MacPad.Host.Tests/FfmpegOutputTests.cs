@@ -28,7 +28,7 @@ public class AviStreamTests
         var packets = Parse(Avi, 65536, parser);
 
         Assert.Equal(["7,8,6,5", "1", "1", "7,8,5", "1", "1"], packets.Select(NalTypes));
-        Assert.Equal((6, 0), (parser.VideoPackets, parser.ResyncEvents));
+        Assert.Equal((6, 0), (parser.VideoPackets, parser.ResyncSkippedBytes));
         var sps = AnnexB.SplitNals(packets[3])[0];
         Assert.Equal(66, sps[1]);
 
@@ -59,7 +59,7 @@ public class AviStreamTests
         var packets = Parse(damaged, 4096, parser);
 
         Assert.Equal(Parse(Avi, Avi.Length, new AviStreamParser()), packets);
-        Assert.Equal(8, parser.ResyncEvents);
+        Assert.Equal(8, parser.ResyncSkippedBytes);
     }
 
     private static int IndexOf(byte[] data, byte[] pattern, int from) =>

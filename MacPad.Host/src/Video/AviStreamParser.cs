@@ -28,7 +28,7 @@ internal sealed class AviStreamParser
     public long SkippedChunks { get; private set; }
 
     /// <summary>Misaligned bytes stepped past looking for the next valid chunk.</summary>
-    public long ResyncEvents { get; private set; }
+    public long ResyncSkippedBytes { get; private set; }
 
     public void Push(byte[] data, int offset, int count, List<byte[]> packets)
     {
@@ -64,14 +64,14 @@ internal sealed class AviStreamParser
             }
             if (!IsPlausibleFourCC(_start))
             {
-                ResyncEvents++;
+                ResyncSkippedBytes++;
                 _start++;
                 continue;
             }
             var size = ReadU32(_start + 4);
             if (size > MaximumChunkBytes)
             {
-                ResyncEvents++;
+                ResyncSkippedBytes++;
                 _start++;
                 continue;
             }
@@ -163,7 +163,7 @@ internal sealed class AviStreamParser
         return true;
     }
 
-    private static bool IsDigit(byte b) => b >= (byte)'0' && b <= (byte)'9';
+    private static bool IsDigit(byte b) => b >= '0' && b <= '9';
 
     private uint ReadU32(int at) =>
         _buffer[at] | ((uint)_buffer[at + 1] << 8) | ((uint)_buffer[at + 2] << 16) | ((uint)_buffer[at + 3] << 24);

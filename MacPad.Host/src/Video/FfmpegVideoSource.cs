@@ -9,8 +9,8 @@ public sealed class FfmpegVideoSource : IAdaptiveVideoSource
 {
     static string ResolveFfmpeg()
     {
-        string next = Path.Combine(AppContext.BaseDirectory, "ffmpeg.exe");
-        return File.Exists(next) ? next : "ffmpeg";
+        string bundledPath = Path.Combine(AppContext.BaseDirectory, "ffmpeg.exe");
+        return File.Exists(bundledPath) ? bundledPath : "ffmpeg";
     }
 
     public static string FfmpegPath { get; set; } = ResolveFfmpeg();
@@ -107,7 +107,7 @@ public sealed class FfmpegVideoSource : IAdaptiveVideoSource
     byte[]? _vps, _sps, _pps;
     bool _procIsHevc;
     byte[]? _lastEmittedVps, _lastEmittedSps, _lastEmittedPps;
-    uint _generation;
+    uint _formatGeneration;
     long _auCount;
     bool _firstBytesLogged;
     bool _aviResyncLogged;
@@ -259,7 +259,7 @@ public sealed class FfmpegVideoSource : IAdaptiveVideoSource
                         _probeRefreshPending = false;
                         // A queued refresh right behind a complete, recent probe
                         // would only repeat it.
-                        if (ShouldSkipProbeRefreshLocked(out var skipWhy))
+                        if (ShouldSkipProbeRefreshLocked(out _))
                         {
                             Session.Log.Line("capture probe refresh queued behind a complete probe; dropped as redundant");
                         }
@@ -314,8 +314,7 @@ public sealed class FfmpegVideoSource : IAdaptiveVideoSource
                 Session.Log.Line(
                     "capture probe refresh was queued behind an older probe; fresh probe started");
 
-            Action? probeCompleted = ProbeCompleted;
-            probeCompleted?.Invoke();
+            ProbeCompleted?.Invoke();
         }, TaskScheduler.Default);
     }
 
@@ -427,8 +426,7 @@ public sealed class FfmpegVideoSource : IAdaptiveVideoSource
         get
         {
             if (_hardwareEncoderBroken) return false;
-            string? enc = CurrentCaps.HwEncoder;
-            return enc?.StartsWith("hevc", StringComparison.Ordinal) == true;
+            return CurrentCaps.HwEncoder?.StartsWith("hevc", StringComparison.Ordinal) == true;
         }
     }
     public bool IsRunningSoftwareEncoder
@@ -587,8 +585,7 @@ public sealed class FfmpegVideoSource : IAdaptiveVideoSource
         string? enc = null;
         foreach (string candidate in EncoderProbeOrder(preferredEncoder))
         {
-            bool neededMfOptions = candidate.EndsWith("_mf", StringComparison.Ordinal);
-            string mf = neededMfOptions
+            string mf = candidate.EndsWith("_mf", StringComparison.Ordinal)
                 ? "-pix_fmt nv12 -hw_encoding 1 -scenario display_remoting "
                   + "-rate_control cbr -b:v 1000k -maxrate 1000k -bufsize 500k -g 10 -bf 0 "
                 : "";
@@ -785,7 +782,7 @@ public sealed class FfmpegVideoSource : IAdaptiveVideoSource
         }
     }
 
-    // Client encoder ceilings (tmp/issues.md #31)
+    // Client encoder ceilings
     internal static int SnapTier(int kbps)
     {
         int snapped = KbpsTiers[0];
@@ -812,7 +809,7 @@ public sealed class FfmpegVideoSource : IAdaptiveVideoSource
     }
 
     /// <summary>
-    /// A new frame-rate ceiling must reach the encoder too (issue #46): capture rate
+    /// A new frame-rate ceiling must reach the encoder too: capture rate
     /// and GOP are built from the start-time rate. The same debounce / min-interval /
     /// measured-output policy as a bitrate change applies.
     /// </summary>
@@ -946,7 +943,7 @@ public sealed class FfmpegVideoSource : IAdaptiveVideoSource
     }
 
     /// <summary>
-    /// Restart timing for a frame-rate change (issue #46): only with measured,
+    /// Restart timing for a frame-rate change: only with measured,
     /// active output; decreases use the shorter measured decrease cooldown,
     /// increases the longer increase interval.
     /// </summary>
@@ -1052,7 +1049,7 @@ public sealed class FfmpegVideoSource : IAdaptiveVideoSource
                     _secureDesktopPollLogged = true;
                     Session.Log.Line("capture paused: secure desktop (UAC/Winlogon) is active; polling for the user desktop");
                 }
-                ArmRestartLocked(1000);
+                ArmRestartLocked(SecureDesktopPollMs);
                 return;
             }
             if (action == RestartTimerAction.PollDisconnectedSession)
@@ -1105,7 +1102,7 @@ public sealed class FfmpegVideoSource : IAdaptiveVideoSource
             disconnectedRdp, secureDesktopActive: false, epochMatches);
 
     /// <summary>
-    /// Secure-desktop-aware decision (tmp/issues.md #20): a paused pipeline stays
+    /// Secure-desktop-aware decision: a paused pipeline stays
     /// paused and the timer keeps polling while a secure desktop is active, so the
     /// recovery restart happens on the user desktop, never on the Winlogon one.
     /// </summary>
@@ -1209,7 +1206,7 @@ public sealed class FfmpegVideoSource : IAdaptiveVideoSource
             if (HeadlessDesktop.IsSecureInputDesktopActive)
             {
                 // Demoting backends while the secure desktop is shown just delays
-                // recovery (tmp/issues.md #20): wait for the user desktop instead.
+                // recovery: wait for the user desktop instead.
                 Session.Log.Line("capture health: no access units while the secure desktop is active; waiting for the user desktop");
                 PauseUntilDisplayRecoveryLocked(
                     "secure desktop (UAC/Winlogon) is active", false, SecureDesktopPollMs);
@@ -1295,10 +1292,10 @@ public sealed class FfmpegVideoSource : IAdaptiveVideoSource
         _proc = null;
         if (_captureRequested)
         {
-            int defaultDelay = retryDelayMs
+            int delayMs = retryDelayMs
                 ?? (disconnectedRdp ? DisconnectedRdpPollMs : ComputeCaptureRetryDelayMs(_displayRecoveryAttempt));
-            ArmRestartLocked(defaultDelay);
-            Session.Log.Line($"capture paused: {reason}; automatic retry in {defaultDelay}ms");
+            ArmRestartLocked(delayMs);
+            Session.Log.Line($"capture paused: {reason}; automatic retry in {delayMs}ms");
         }
     }
 
@@ -1370,9 +1367,9 @@ public sealed class FfmpegVideoSource : IAdaptiveVideoSource
                     $"gfxcapture {symptom} — this ffmpeg build aborts on it " +
                     "(filter-graph assertion best_input >= 0); Windows Graphics Capture is off " +
                     "for this ffmpeg build (persisted, no GPU retry), using Desktop Duplication/GDI");
-                if (_probeCache is { } derivingFrom)
+                if (_probeCache is { } probeCache)
                     ThreadPool.QueueUserWorkItem(_ =>
-                        derivingFrom.MarkGfxCaptureAborted(GfxCaptureInvocation));
+                        probeCache.MarkGfxCaptureAborted(GfxCaptureInvocation));
                 QueueCapabilitiesChangedNotificationLocked();
                 return true;
             case PipelineDemotion.Ddagrab:
@@ -1520,7 +1517,7 @@ public sealed class FfmpegVideoSource : IAdaptiveVideoSource
     /// Terminates and disposes the current encoder process (held in a local so a
     /// supersession between the two can never dispose a process that is still
     /// alive). Bounded wait: a stuck process must not stall capture start or
-    /// dispose behind the lifecycle lock (tmp/issues.md #27).
+    /// dispose behind the lifecycle lock.
     /// </summary>
     void TerminateAndDisposeProcessLocked()
     {
@@ -1637,15 +1634,15 @@ public sealed class FfmpegVideoSource : IAdaptiveVideoSource
 
         var errThread = new Thread(() =>
         {
-            var suppressed = new FfmpegStderrThrottle();
+            var stderrThrottle = new FfmpegStderrThrottle();
             try
             {
                 string? l;
                 while ((l = proc.StandardError.ReadLine()) != null)
-                    HandleStderrLine(l, epoch, proc, suppressed);
+                    HandleStderrLine(l, epoch, proc, stderrThrottle);
             }
             catch { }
-            foreach (string line in suppressed.Finish(pid))
+            foreach (string line in stderrThrottle.Finish(pid))
                 Session.Log.Line(line);
         })
         { IsBackground = true, Name = "ffmpeg-stderr" };
@@ -1711,7 +1708,7 @@ public sealed class FfmpegVideoSource : IAdaptiveVideoSource
 
     string BuildArgs(Capabilities caps, string? effectiveEncoder)
     {
-        int encodeKbps = _appliedKbps; // bitrate in effect is bitrate built (tmp/issues.md #31)
+        int encodeKbps = _appliedKbps; // bitrate in effect is bitrate built
         int gopSeconds = _appliedGopSeconds;
         CaptureBackend backend = CurrentCaptureBackend(caps);
         (int captureFps, int gop) = FrameRateArguments(
@@ -1740,9 +1737,8 @@ public sealed class FfmpegVideoSource : IAdaptiveVideoSource
         {
             // max_framerate is a ceiling derived from the display refresh rate
             // (or the session budget when no usable refresh rate is known).
-            ulong hMon = (ulong)_monitorHandle;
             capture = GfxCaptureInput(
-                $"gfxcapture=hmonitor={hMon}:capture_cursor={cursor}:" +
+                $"gfxcapture=hmonitor={(ulong)_monitorHandle}:capture_cursor={cursor}:" +
                 $"display_border=0:max_framerate={captureFps}" +
                 GfxCaptureScaleOptions(gpuScale, outputWidth, outputHeight, crop))
                 + "-filter_complex ";
@@ -1775,8 +1771,8 @@ public sealed class FfmpegVideoSource : IAdaptiveVideoSource
         }
         else
         {
-            string expr = GdigrabRegionArguments(_capX, _capY, _capW, _capH, _cropX, _cropY, _cropW, _cropH);
-            capture = $"-f gdigrab -draw_mouse {cursor} -framerate {captureFps} {expr}-i desktop -filter_complex ";
+            string regionArguments = GdigrabRegionArguments(_capX, _capY, _capW, _capH, _cropX, _cropY, _cropW, _cropH);
+            capture = $"-f gdigrab -draw_mouse {cursor} -framerate {captureFps} {regionArguments}-i desktop -filter_complex ";
             filters = FilterGraph(
                 backend,
                 false,
@@ -1887,7 +1883,7 @@ public sealed class FfmpegVideoSource : IAdaptiveVideoSource
     }
 
     /// <summary>
-    /// GDI grabs the capture region, cropped and offset before encode (tmp/issues.md #2).
+    /// GDI grabs the capture region, cropped and offset before encode.
     /// </summary>
     internal static string GdigrabRegionArguments(
         int capX, int capY, int capW, int capH, int cropX, int cropY, int cropW, int cropH)
@@ -1923,7 +1919,6 @@ public sealed class FfmpegVideoSource : IAdaptiveVideoSource
         int width, int height, string pixelFormat,
         FocusCropEncoding.CropPlan? crop = null, FocusRect? letterbox = null)
     {
-        string source = captureFilter;
         string convert;
         string cropFilter = crop is { } plan ? $",crop={plan.CropWidth}:{plan.CropHeight}:{plan.CropX}:{plan.CropY}" : "";
         int effectiveWidth = crop?.PrescaledWidth ?? width;
@@ -1949,9 +1944,9 @@ public sealed class FfmpegVideoSource : IAdaptiveVideoSource
                 break;
         }
         string pad = letterbox is { } content
-            ? $",pad={1920}:{1080}:{(int)content.X}:{(int)content.Y}:black"
+            ? $",pad={ExternalDisplayVideoPolicy.Width}:{ExternalDisplayVideoPolicy.Height}:{(int)content.X}:{(int)content.Y}:black"
             : "";
-        return source + convert + pad +
+        return captureFilter + convert + pad +
                // setsar=1 keeps the decoder's output geometry square-pixel.
                ",setsar=1," +
                "split=2[bf][enc];" +
@@ -1967,7 +1962,7 @@ public sealed class FfmpegVideoSource : IAdaptiveVideoSource
     internal const int BlackFrameSampleInterval = 15;
 
     internal static int BlackFrameDemotionThreshold(int fps) =>
-        Math.Max(3, 1 + (int)Math.Ceiling(2.0 * Math.Max(1, fps) / 15.0));
+        Math.Max(3, 1 + (int)Math.Ceiling(2.0 * Math.Max(1, fps) / BlackFrameSampleInterval));
 
     internal static string ForcedKeyFrameExpression(int gopSeconds, int fps)
     {
@@ -1997,7 +1992,7 @@ public sealed class FfmpegVideoSource : IAdaptiveVideoSource
     }
 
     /// <summary>
-    /// WGC's max_framerate ceiling (issue #52): with an unknown or implausible
+    /// WGC's max_framerate ceiling: with an unknown or implausible
     /// refresh rate, 1.5× the target; otherwise derived from a divisor of the
     /// display refresh rate, never below the target and never above 1000.
     /// </summary>
@@ -2112,7 +2107,7 @@ public sealed class FfmpegVideoSource : IAdaptiveVideoSource
                 return;
             }
             bool secureDesktop = HeadlessDesktop.IsSecureInputDesktopActive;
-            // Corroboration (tmp/issues.md #20): black since the first frame only
+            // Corroboration: black since the first frame only
             // accuses the backend when a GDI read of the same region does not
             // see a black screen too.
             bool? gdiSeesContent = null;
@@ -2220,7 +2215,7 @@ public sealed class FfmpegVideoSource : IAdaptiveVideoSource
                 parser.Push(buffer, 0, read, packets);
                 foreach (byte[] packet in packets)
                     HandlePacket(packet, epoch);
-                if (parser.ResyncEvents > 0 && !_aviResyncLogged)
+                if (parser.ResyncSkippedBytes > 0 && !_aviResyncLogged)
                 {
                     _aviResyncLogged = true;
                     Session.Log.Line("ffmpeg output lost AVI chunk framing once; resynchronised");
@@ -2422,7 +2417,7 @@ public sealed class FfmpegVideoSource : IAdaptiveVideoSource
         if (handler is null)
             return null;
         ulong ptsNanos = Session.HostController.NowNanos();
-        uint formatGeneration = _generation;
+        uint formatGeneration = _formatGeneration;
         uint captureSessionGeneration = _captureSessionGeneration;
         return () => handler(avcc, keyframe, ptsNanos, formatGeneration, captureSessionGeneration);
     }
@@ -2449,7 +2444,7 @@ public sealed class FfmpegVideoSource : IAdaptiveVideoSource
         VideoCodec codec = _procIsHevc ? VideoCodec.Hevc : VideoCodec.H264;
         byte[] sps = _sps;
         byte[] pps = _pps;
-        uint generation = ++_generation;
+        uint generation = ++_formatGeneration;
         uint captureSessionGeneration = _captureSessionGeneration;
         Session.Log.Line($"video format ready codec={(codec == VideoCodec.Hevc ? "hevc" : "h264")} " +
             $"vps={vps.Length} sps={sps.Length} pps={pps.Length} gen={generation}");
@@ -2486,7 +2481,7 @@ public sealed class FfmpegVideoSource : IAdaptiveVideoSource
             if (sps != null && pps != null && vps != null && handler != null)
             {
                 VideoCodec codec = _procIsHevc ? VideoCodec.Hevc : VideoCodec.H264;
-                uint generation = _generation;
+                uint generation = _formatGeneration;
                 uint captureSessionGeneration = _captureSessionGeneration;
                 publish = () => handler(codec, vps, sps, pps, generation, captureSessionGeneration);
             }

@@ -17,9 +17,8 @@ internal static class HighFrameRatePolicy
     /// </summary>
     public static bool Negotiated(uint clientCapabilities, uint hostCapabilities)
     {
-        const uint highFrameRate = 256u;
-        return (clientCapabilities & highFrameRate) != 0
-            && (hostCapabilities & highFrameRate) != 0;
+        return (clientCapabilities & ClientCapabilities.HighFrameRate) != 0
+            && (hostCapabilities & HostCapabilities.HighFrameRate) != 0;
     }
 
     public static bool Eligible(VideoLinkKind link, WindowsEncodeCapabilities capabilities, int displayRefreshHz, bool negotiated)
@@ -28,7 +27,7 @@ internal static class HighFrameRatePolicy
             return false;
         if (displayRefreshHz > 0 && displayRefreshHz < MinimumDisplayRefreshHz)
             return false;
-        return VideoQualityPolicy.TargetFrameRate(link, default(VideoClientClass), 16000, true, 0) >= HighFps;
+        return VideoQualityPolicy.TargetFrameRate(link, default(VideoClientClass), VideoQualityPolicy.HighFrameRateEntryKbps, true, 0) >= HighFps;
     }
 
     public static int TargetFrameRate(VideoLinkKind link, WindowsEncodeCapabilities capabilities, int displayRefreshHz,

@@ -15,7 +15,7 @@ internal sealed class HighFrameRateSustainMonitor
     public const long InitialHoldMs = 300_000;
     public const long MaximumHoldMs = 2_400_000;
 
-    private readonly Queue<(long us, int bytes)> _frames = new();
+    private readonly Queue<(long atMs, int bytes)> _frames = new();
     private int _shortfallReviews;
     private int _failures;
     private long _holdUntilTick;
@@ -79,7 +79,7 @@ internal sealed class HighFrameRateSustainMonitor
 
     private void Trim(long nowMs)
     {
-        while (_frames.Count > 0 && nowMs - _frames.Peek().us > WindowMs)
+        while (_frames.Count > 0 && nowMs - _frames.Peek().atMs > WindowMs)
             _frames.Dequeue();
     }
 }

@@ -7,7 +7,7 @@ internal sealed class OutputRateMeter
 {
     private const int RetainMs = 4000;
 
-    private readonly Queue<(long us, int bytes)> _samples = new();
+    private readonly Queue<(long atMs, int bytes)> _samples = new();
 
     public void Reset() => _samples.Clear();
 
@@ -21,9 +21,9 @@ internal sealed class OutputRateMeter
     {
         Trim(nowMs);
         long bytes = 0;
-        foreach (var (us, b) in _samples)
+        foreach (var (atMs, b) in _samples)
         {
-            if (nowMs - us <= windowMs)
+            if (nowMs - atMs <= windowMs)
                 bytes += b;
         }
         return (int)Math.Min(int.MaxValue, bytes * 8L / Math.Max(1, windowMs));
@@ -31,7 +31,7 @@ internal sealed class OutputRateMeter
 
     private void Trim(long nowMs)
     {
-        while (_samples.Count > 0 && nowMs - _samples.Peek().us > RetainMs)
+        while (_samples.Count > 0 && nowMs - _samples.Peek().atMs > RetainMs)
             _samples.Dequeue();
     }
 }

@@ -6,7 +6,7 @@ namespace MacPad.Host.Video;
 /// never need the pacer's drop-until-keyframe queue caps. Instead an oversized
 /// backlog is treated as an encoder failure: the tail of that frame is dropped
 /// and the decoder is asked to resume at a fresh keyframe. Isolated from the
-/// transport so it tests without QUIC.
+/// transport so it tests without a network.
 /// </summary>
 internal sealed class ReliableVideoFallbackPolicy
 {

@@ -3,8 +3,8 @@ using MacPad.Core;
 namespace MacPad.Host.Video;
 
 /// <summary>
-/// The h264s send path: takes whole-frame datagram groups and hands them to
-/// QUIC at a steady bitrate-derived rate, in small batches ON a dedicated
+/// The video datagram send path: takes whole-frame datagram groups and hands them to
+/// the datagram lane at a steady bitrate-derived rate, in small batches ON a dedicated
 /// thread pinned at above-normal priority.
 ///
 /// Batches (by default up to 32 KiB or 24 datagrams) are separated by a
@@ -318,7 +318,7 @@ public sealed class VideoSendPacer : IDisposable
             if (sent > 0)
             {
                 var step = TargetBytesPerSecond(targetKbps, _pacingRateMultiplier);
-                var numerator = checked((long)sent * _timing.Frequency) + error;
+                var numerator = checked(sent * _timing.Frequency) + error;
                 var ticks = numerator / step;
                 error = numerator % step;
                 deadline += ticks;
