@@ -57,19 +57,19 @@ public sealed partial class HostController
         {
             string? deferral;
             bool sessionEnded;
-            bool unattendedPromptConfigured;
+            bool automaticConsoleMoveUnavailable;
             lock (_gate)
             {
                 deferral = _stopping ? "stopping" : AutomaticConsoleMoveDeferralLocked();
                 sessionEnded = _active == Origin.None;
-                unattendedPromptConfigured = !_automaticConsoleMoveEnabled || !HeadlessDesktop.AllowAutomaticConsoleMove;
+                automaticConsoleMoveUnavailable = !_automaticConsoleMoveEnabled || !HeadlessDesktop.AllowAutomaticConsoleMove;
             }
             if (deferral != null)
             {
                 Log.Line($"automatic console move deferred ({reason}): {deferral}");
                 moveRemoteSessionToConsole = false;
                 if (sessionEnded && HeadlessDesktop.IsDisconnectedRemoteSession)
-                    OnUserNotice?.Invoke(unattendedPromptConfigured
+                    OnUserNotice?.Invoke(automaticConsoleMoveUnavailable
                         ? "RDP 已断开；MacPad 不会自动接管远程桌面。需要无头采集时，请从托盘运行“修复断开的 RDP / 无头会话”。"
                         : "RDP 已断开。为避免本机屏幕显示已解锁的桌面，MacPad 只会在 iPad 已连接并请求画面后再自动转到本机控制台。");
             }
@@ -284,7 +284,7 @@ public sealed partial class HostController
         interactiveConsoleObserved = false;
         preferredVirtualObserved = false;
         detail = "Console desktop did not become ready";
-        long deadline = Environment.TickCount64 + 12000;
+        long deadline = Environment.TickCount64 + ConsoleDesktopStabilizationTimeoutMs;
         int wait = 120;
         int stableSamples = 0;
         string? previousTopology = null;
@@ -322,7 +322,7 @@ public sealed partial class HostController
                     detail = $"{interactiveDetail}; topology={topology}; " +
                         $"stableSamples={stableSamples}; " +
                         $"preferredVirtual={preferred}";
-                    if (stableSamples >= 2 && (!waitForPreferredVirtual || preferred))
+                    if (stableSamples >= ConsoleDesktopStableSamples && (!waitForPreferredVirtual || preferred))
                     {
                         preferredVirtualObserved = preferred;
                         return true;
@@ -346,8 +346,8 @@ public sealed partial class HostController
             wait = Math.Min(1500, wait * 2);
         }
         if (_stopping) detail = "host is stopping";
-        else if (topologyObserved && stableSamples >= 2) detail += "; preferred virtual display was not confirmed before timeout; using stable Console fallback";
-        return !_stopping && topologyObserved && stableSamples >= 2;
+        else if (topologyObserved && stableSamples >= ConsoleDesktopStableSamples) detail += "; preferred virtual display was not confirmed before timeout; using stable Console fallback";
+        return !_stopping && topologyObserved && stableSamples >= ConsoleDesktopStableSamples;
     }
 
     private static bool IsUsableConsoleMonitor(MonitorInfo monitor) =>

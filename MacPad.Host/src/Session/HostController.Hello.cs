@@ -62,7 +62,7 @@ public sealed partial class HostController
     private HelloAck MakeHelloAck(ushort udpPort, uint capabilities = AdvertisedCapabilities)
     {
         bool highFrameRateEligible = capabilities != 0 && HighFrameRateEligibleLocked;
-        return new HelloAck(CurrentDisplayCount, CodecSet.Hevc | CodecSet.H264, (ushort)1920, (ushort)1080, highFrameRateEligible ? (byte)60 : (byte)30, udpPort, (ushort)15, "PC", capabilities);
+        return new HelloAck(CurrentDisplayCount, CodecSet.Hevc | CodecSet.H264, ExternalDisplayVideoPolicy.Width, ExternalDisplayVideoPolicy.Height, highFrameRateEligible ? (byte)HighFrameRatePolicy.HighFps : (byte)30, udpPort, ProtocolRevision.Current, "PC", capabilities);
     }
 
     private PairingStateMachine NewResponderLocked(Origin origin)
@@ -94,8 +94,7 @@ public sealed partial class HostController
         {
             if (ev is PairingEvent.Send send)
             {
-                MessageChannel? channel = ActiveChannel;
-                channel?.SendRawReliable(send.Data);
+                ActiveChannel?.SendRawReliable(send.Data);
             }
             else if (ev is PairingEvent.Completed done)
             {
@@ -138,8 +137,7 @@ public sealed partial class HostController
             Log.Line($"PIN pairing completed over {_active}: {(isNew ? "new trusted device" : "known device paired again")}");
             if (isNew)
             {
-                Action<string>? notice = OnUserNotice;
-                notice?.Invoke($"新设备已配对：{_clientName}（{(_active == Origin.Lan ? "局域网" : "公网")}）。可在主窗口“已配对设备”中撤销。");
+                OnUserNotice?.Invoke($"新设备已配对：{_clientName}（{(_active == Origin.Lan ? "局域网" : "公网")}）。可在主窗口“已配对设备”中撤销。");
             }
             if (_active == Origin.Lan)
             {
@@ -414,9 +412,7 @@ public sealed partial class HostController
         }
         int newTarget = EffectiveTargetKbpsLocked();
         _pacer.SetTargetBitrate(newTarget);
-        VideoCaptureProfile? runningProfile = _runningCaptureProfile;
-        VideoCaptureProfile requestedProfile = RequestedCaptureProfile;
-        if (runningProfile != requestedProfile)
+        if (_runningCaptureProfile != RequestedCaptureProfile)
         {
             // Any destination profile change must rebuild WGC's frame pool/device and DXGI's
             // duplication object with the selected source. Moving a pool to another HWND sampled
@@ -467,9 +463,7 @@ public sealed partial class HostController
         }
         else if (_streaming)
         {
-            VideoCaptureProfile? runningProfile = _runningCaptureProfile;
-            VideoCaptureProfile requestedProfile = RequestedCaptureProfile;
-            if (runningProfile == requestedProfile)
+            if (_runningCaptureProfile == RequestedCaptureProfile)
             {
                 SetCapturePowerActive(true);
                 _pacer.Reset();
@@ -741,7 +735,7 @@ public sealed partial class HostController
             _cursorTracker?.UpdateRegion(left, top, width, height);
             WindowsDisplayDescriptor descriptor = monitor.CaptureDescriptor;
             AdaptiveVideo?.SetCaptureRegion(monitor.Left, monitor.Top, monitor.Width, monitor.Height, monitor.HMonitor.ToInt64(), WindowsDisplayCapturePolicy.DdaAdapterIndexFor(descriptor), WindowsDisplayCapturePolicy.DdaOutputIndexFor(descriptor), monitor.RefreshHz);
-            MacPad.Host.Video.FocusCropEncoding.CropRect crop = _focusCropRect ?? default;
+            FocusCropEncoding.CropRect crop = _focusCropRect ?? default;
             AdaptiveVideo?.SetCaptureCrop(crop.X, crop.Y, crop.Width, crop.Height);
         }
         else
@@ -763,7 +757,7 @@ public sealed partial class HostController
         {
             return (m.Left, m.Top, m.Width, m.Height);
         }
-        MacPad.Host.Video.FocusCropEncoding.CropRect crop = _focusCropRect.Value;
+        FocusCropEncoding.CropRect crop = _focusCropRect.Value;
         return (m.Left + crop.X, m.Top + crop.Y, crop.Width, crop.Height);
     }
 }

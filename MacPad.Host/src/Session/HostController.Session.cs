@@ -120,16 +120,18 @@ public sealed partial class HostController
     private const long DiagnosticsIntervalMs = 10000L;
     private const long ActivityWithoutFramesMinMs = 400L;
     private const long ActivityWithoutFramesMaxMs = 3000L;
-    public const uint AdvertisedCapabilities = 2421u;
+    public const uint AdvertisedCapabilities = HostCapabilities.PointerMotion | HostCapabilities.VideoParityFEC
+        | HostCapabilities.CursorChannel | HostCapabilities.HostNotices | HostCapabilities.AppIconsOnDemand
+        | HostCapabilities.HighFrameRate | HostCapabilities.ExternalDisplay1080p;
     private uint _activeVideoCaptureSessionGeneration;
     private uint _activeVideoFormatGeneration;
-    private MacPad.Core.Clipboard? _pendingClipboard;
+    private Clipboard? _pendingClipboard;
     private uint? _clipboardSequenceBeforeCopy;
     private int _clipboardCopyGeneration;
     private uint _clipboardOperationGeneration;
     private bool _clipboardLocalPasteWaitActive;
     private int _queuedLocalPasteCount;
-    private MacPad.Core.Clipboard? _clipboardFiles;
+    private Clipboard? _clipboardFiles;
     private readonly GateDispatcher _mainDispatcher;
     private int _selectedDisplay;
     private string? _currentDisplayStableKey;
@@ -233,7 +235,7 @@ public sealed partial class HostController
 
     private VideoCaptureProfile RequestedCaptureProfile => new(
         _encodeWidth, _encodeHeight, EffectiveEncodeFpsLocked(), _maxKbps,
-        CursorChannelNegotiated, (_clientCapabilities & 2u) != 0);
+        CursorChannelNegotiated, (_clientCapabilities & ClientCapabilities.VideoParityFEC) != 0);
 
     private bool ReliableLaneOnlyLocked => _datagramLaneState == DatagramLaneState.Unavailable;
 
@@ -286,7 +288,7 @@ public sealed partial class HostController
             _activeVideoFormatGeneration = 0u;
             Interlocked.Exchange(ref _lastVideoFrameTick, Environment.TickCount64);
             var cursorChannel = CursorChannelNegotiated;
-            AdaptiveVideo?.SetParityAssisted((_clientCapabilities & 2u) != 0);
+            AdaptiveVideo?.SetParityAssisted((_clientCapabilities & ClientCapabilities.VideoParityFEC) != 0);
             AdaptiveVideo?.SetCaptureCursor(!cursorChannel);
             var targetKbps = EffectiveTargetKbpsLocked();
             _pacer.SetTargetBitrate(targetKbps);
@@ -378,8 +380,8 @@ public sealed partial class HostController
                 ? FocusCropEncoding.EncodeProfile(profile, crop)
                 : VideoQualityPolicy.FitWindowsProfileToSource(profile, monitor.Width, monitor.Height);
         }
-        _encodeWidth = _externalDisplay1080p ? 1920 : profile.Width;
-        _encodeHeight = _externalDisplay1080p ? 1080 : profile.Height;
+        _encodeWidth = _externalDisplay1080p ? ExternalDisplayVideoPolicy.Width : profile.Width;
+        _encodeHeight = _externalDisplay1080p ? ExternalDisplayVideoPolicy.Height : profile.Height;
         adaptive?.SetFixedExternalOutput(_externalDisplay1080p);
         _profileFps = profile.Fps;
         _encodeCapabilities = capabilities;

@@ -130,9 +130,9 @@ public sealed partial class HostController
         {
             case MessageType.Hello:
                 if (_pendingPairing is not null) return;
-                Hello? hello = SafeDecode<Hello>(() => Hello.Decode(reader));
+                Hello? hello = SafeDecode(() => Hello.Decode(reader));
                 if (hello is null) return;
-                if (hello.ProtocolRevision != 15)
+                if (hello.ProtocolRevision != ProtocolRevision.Current)
                 { _pendingRelayChannel?.Send(MakeHelloAck(0, 0)); ClearPendingRelaySession(stop: true, reopen: true); return; }
                 _pendingRelayHello = hello;
                 if (_active == Origin.None) ActivatePendingRelaySession();
@@ -158,16 +158,16 @@ public sealed partial class HostController
         MessageChannel? channel = _pendingRelayChannel;
         RelayTransport? transport = _pendingRelayTransport;
         Hello? hello = _pendingRelayHello;
-        PairingStateMachine? material = _pendingPairing;
+        PairingStateMachine? pairing = _pendingPairing;
         if (channel is null || transport is null || hello is null) return;
         ClearPendingRelaySession(stop: false, reopen: false);
         EndSession("taken over by another remote deck");
         CancelRelayReopenLocked();
         InstallActiveRelay(channel, transport);
-        if (material is not null)
+        if (pairing is not null)
         {
             InstallSessionFromHelloLocked(Origin.Relay, hello);
-            _pairing = material;
+            _pairing = pairing;
             _pairingReceivedBegin = _pendingPairingReceivedBegin;
         }
         else
@@ -329,7 +329,7 @@ public sealed partial class HostController
                         _pacer.Reset();
                     }
                 },
-                null, 12000, Timeout.Infinite);
+                null, VideoWarmHoldMs, Timeout.Infinite);
         }
         else
         {
@@ -405,13 +405,13 @@ public sealed partial class HostController
                 HandleHello(origin, reader);
                 break;
             case MessageType.RequestKeyframe:
-                RequestKeyframe? manualRequest = SafeDecode(() => RequestKeyframe.Decode(reader)) ?? new RequestKeyframe(KeyframeRequestReason.Loss);
-                if (KeyframeRequestPolicy.CountsAsLoss(manualRequest.Reason))
+                RequestKeyframe? keyframeRequest = SafeDecode(() => RequestKeyframe.Decode(reader)) ?? new RequestKeyframe(KeyframeRequestReason.Loss);
+                if (KeyframeRequestPolicy.CountsAsLoss(keyframeRequest.Reason))
                     NoteKeyframeRequestLocked();
                 else {
                     Log.Line("key frame request (resync): parameter sets re-published, waiting for the periodic IDR");
                 }
-                if (KeyframeRequestPolicy.MayRestartEncoder(manualRequest.Reason) && RestartEncoderForKeyframeLocked()) break;
+                if (KeyframeRequestPolicy.MayRestartEncoder(keyframeRequest.Reason) && RestartEncoderForKeyframeLocked()) break;
                 QueueKeyframeRequest();
                 break;
             case MessageType.DeckAction:
@@ -524,7 +524,7 @@ public sealed partial class HostController
                                 {
                                     if (!CompleteFileTransferService.Send(
                                             pasteChannel, GenerationGate, CipherGate,
-                                            CompleteFileTransferService.PayloadPolicy.Relay(_activeRelayTransport is RelayTransport),
+                                            CompleteFileTransferService.PayloadPolicy.Relay(_activeRelayTransport is not null),
                                             ref _clipboardFiles))
                                     { _injector.PasteClipboard(); return; }
                                 }
@@ -658,7 +658,7 @@ public sealed partial class HostController
             return;
         }
         _clipboardFiles = contents;
-        var policy = CompleteFileTransferService.PayloadPolicy.Relay(_activeRelayTransport is RelayTransport);
+        var policy = CompleteFileTransferService.PayloadPolicy.Relay(_activeRelayTransport is not null);
         _ = Task.Run(() => CompleteFileTransferService.Send(replyChannel, GenerationGate, CipherGate, policy, ref _clipboardFiles));
     }
 

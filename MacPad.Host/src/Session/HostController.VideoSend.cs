@@ -18,7 +18,7 @@ public sealed partial class HostController
     {
         lock (_gate)
         {
-            if (_stopping || _sessionLocked || !_streaming || _active == HostController.Origin.None || _cipher is null ||
+            if (_stopping || _sessionLocked || !_streaming || _active == Origin.None || _cipher is null ||
                 captureSessionGeneration == 0 || captureSessionGeneration != _activeVideoCaptureSessionGeneration ||
                 formatGeneration == 0 || formatGeneration != _activeVideoFormatGeneration)
             {
@@ -81,7 +81,7 @@ public sealed partial class HostController
     }
 
     /// <summary>Whether the deck draws the host's cursor.</summary>
-    private bool CursorChannelNegotiated => (_clientCapabilities & 8u) != 0;
+    private bool CursorChannelNegotiated => (_clientCapabilities & ClientCapabilities.LocalCursor) != 0;
 
     /// <summary>
     /// Parity group size for the next frame, 0 for none. Needs the deck's parity
@@ -91,22 +91,22 @@ public sealed partial class HostController
     /// </summary>
     private int ParityGroupSizeLocked(bool keyframe = false)
     {
-        if ((_clientCapabilities & 2u) == 0)
+        if ((_clientCapabilities & ClientCapabilities.VideoParityFEC) == 0)
         {
             return 0;
         }
         long now = Environment.TickCount64;
-        _recentLossReportTicks.RemoveAll(tick => now - tick > 10_000);
-        bool recentLoss = _recentLossReportTicks.Count >= 3;
+        _recentLossReportTicks.RemoveAll(tick => now - tick > HeavyLossWindowMs);
+        bool recentLoss = _recentLossReportTicks.Count >= HeavyLossReports;
         if (keyframe)
         {
-            return recentLoss ? 4 : 8;
+            return recentLoss ? 4 : VideoSlicer.MaxParityGroupSize;
         }
-        if (_active != HostController.Origin.Relay && now >= _lossObservedUntilTick)
+        if (_active != Origin.Relay && now >= _lossObservedUntilTick)
         {
             return 0;
         }
-        return recentLoss ? 4 : 8;
+        return recentLoss ? 4 : VideoSlicer.MaxParityGroupSize;
     }
 
     /// <summary>Encoder budget after the fixed parity carve-out; total path budget is unchanged.</summary>
@@ -127,8 +127,8 @@ public sealed partial class HostController
         {
             return false;
         }
-        var keyframeHost = AdaptiveVideo;
-        if (keyframeHost is null)
+        var adaptiveVideo = AdaptiveVideo;
+        if (adaptiveVideo is null)
         {
             return false;
         }
@@ -138,11 +138,11 @@ public sealed partial class HostController
             return false;
         }
         // Once per gap: a second request inside the window changes nothing.
-        if (_lastKeyframeRestartTick != 0 && ticks - _lastKeyframeRestartTick < 3000)
+        if (_lastKeyframeRestartTick != 0 && ticks - _lastKeyframeRestartTick < KeyframeRestartMinimumIntervalMs)
         {
             return false;
         }
-        var schedule = keyframeHost.AppliedKeyFrameSchedule;
+        var schedule = adaptiveVideo.AppliedKeyFrameSchedule;
         if (schedule is not null
             && KeyframeRequestPolicy.PeriodicKeyFrameIsImminent(
                 ticks,
@@ -164,7 +164,7 @@ public sealed partial class HostController
         _lastKeyframeRestartTick = ticks;
         NoteEncoderRestartLocked();
         ThreadPool.QueueUserWorkItem(_ =>
-                keyframeHost.RestartForKeyframe("deck asked, none sent for over a second"));
+                adaptiveVideo.RestartForKeyframe("deck asked, none sent for over a second"));
         return true;
     }
 
@@ -194,7 +194,7 @@ public sealed partial class HostController
         int oldSize = ParityGroupSizeLocked();
         _lossObservedUntilTick = now + ParityHoldAfterLossMs;
         _recentLossReportTicks.Add(now);
-        _recentLossReportTicks.RemoveAll(tick => now - tick > 10_000);
+        _recentLossReportTicks.RemoveAll(tick => now - tick > HeavyLossWindowMs);
         int newSize = ParityGroupSizeLocked();
         if (oldSize != newSize)
         {
@@ -356,13 +356,13 @@ public sealed partial class HostController
     // Chinese text; the bookkeeping lives in HostNoticeCenter.
     /// <summary>True when the deck's capabilities include host notices.</summary>
     private bool HostNoticesNegotiated
-        => (_clientCapabilities & 32u) != 0;
+        => (_clientCapabilities & ClientCapabilities.HostNotices) != 0;
 
     /// <summary>Sends a notice at most once per code's repeat interval; silent otherwise.</summary>
     private void SendHostNoticeLocked(HostNoticeSeverity severity, HostNoticeCode code, string text,
         HostNoticeAction action = HostNoticeAction.None)
     {
-        if (_cipher is null || _active == HostController.Origin.None || !HostNoticesNegotiated)
+        if (_cipher is null || _active == Origin.None || !HostNoticesNegotiated)
         {
             return;
         }
@@ -378,7 +378,7 @@ public sealed partial class HostController
     /// <summary>Retracts a notice that is currently showing.</summary>
     private void ClearHostNoticeLocked(HostNoticeCode code)
     {
-        if (_cipher is null || _active == HostController.Origin.None || !HostNoticesNegotiated)
+        if (_cipher is null || _active == Origin.None || !HostNoticesNegotiated)
         {
             return;
         }
@@ -407,7 +407,7 @@ public sealed partial class HostController
     /// <summary>Shows or clears the notice that capture runs inside a live RDP session.</summary>
     private void NoteRdpCaptureLocked()
     {
-        if (_cipher is null || _active == HostController.Origin.None)
+        if (_cipher is null || _active == Origin.None)
         {
             return;
         }
@@ -493,7 +493,7 @@ public sealed partial class HostController
             {
                 return;
             }
-            var live = !_stopping && _streaming && !_sessionLocked && _active != HostController.Origin.None &&
+            var live = !_stopping && _streaming && !_sessionLocked && _active != Origin.None &&
                        _activeVideoCaptureSessionGeneration != 0 && _cipher is not null
                 ? ActiveChannel
                 : null;

@@ -1,9 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.Net.Sockets;
-using System.Text;
-using System.Windows.Forms;
 using MacPad.Core;
 using MacPad.Host.Input;
 using MacPad.Host.Native;
@@ -335,8 +331,8 @@ public sealed partial class HostController
         int workW = mon.WorkWidth > 1 ? mon.WorkWidth : mon.Width;
         int workH = mon.WorkHeight > 1 ? mon.WorkHeight : mon.Height;
         // Use the same target-aware fit as the visual-focus window.
-        var mac = FocusGeometry.AspectFit(FocusTargetPixels(owningMode, mon), new FocusSize(workW, workH));
-        return FocusGeometry.FocusedViewportFrame(frame, mac, new FocusRect(mon.Left, mon.Top, mon.Width, mon.Height));
+        var fittedSize = FocusGeometry.AspectFit(FocusTargetPixels(owningMode, mon), new FocusSize(workW, workH));
+        return FocusGeometry.FocusedViewportFrame(frame, fittedSize, new FocusRect(mon.Left, mon.Top, mon.Width, mon.Height));
     }
 
     /// <summary>Current external visual viewport within the encoded monitor.</summary>
@@ -345,8 +341,7 @@ public sealed partial class HostController
         if (!_externalDisplay1080p || _selectedDisplay < 0 || _selectedDisplay >= _monitors.Count)
             return VideoViewport.Fullscreen;
         var monitor = PointerRegionLocked(_monitors[_selectedDisplay]);
-        var mac = new FocusSize(monitor.Width, monitor.Height);
-        return ExternalDisplayVideoPolicy.ContentViewport(mac);
+        return ExternalDisplayVideoPolicy.ContentViewport(new FocusSize(monitor.Width, monitor.Height));
     }
 
     /// <summary>Send fully exact geometry. External monitors expose the current content rectangle;

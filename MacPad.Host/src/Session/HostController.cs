@@ -43,7 +43,7 @@ public sealed partial class HostController {
         if (_active != Origin.None && _cipher != null && _streaming) {
           if (_datagramLaneState == DatagramLaneState.Pending &&
               ActiveChannel?.SupportsDatagrams != true &&
-              now - _sessionPairedTick >= 3000) {
+              now - _sessionPairedTick >= ReliableVideoLanePolicy.LaneConfirmationGraceMs) {
             NoteDatagramLaneLocked(false, _active == Origin.Lan ?
               "LAN UDP flow not bound after pairing" :
               "relay UDP lane not confirmed after pairing");
@@ -85,7 +85,7 @@ public sealed partial class HostController {
         var lastActivity = Math.Max(Interlocked.Read(ref _lastInputTick),
           Interlocked.Read(ref _lastLocalPointerTick));
         var sinceActivity = lastActivity == 0 ? long.MaxValue : now - lastActivity;
-        var recentActivity = sinceActivity >= ActivityWithoutFramesMinMs && sinceActivity <= 3000;
+        var recentActivity = sinceActivity >= ActivityWithoutFramesMinMs && sinceActivity <= ActivityWithoutFramesMaxMs;
         // Restart only when recent input shows the desktop is being driven. A deck that is still
         // on the Waiting screen must not force a full capture/encoder rebuild just because decoded
         // video has not appeared after pairing.
@@ -99,7 +99,7 @@ public sealed partial class HostController {
           NoteEncoderRestartLocked();
           StopVideoCapture(); _pacer.Reset(); StartVideo();
         }
-        if (_active != Origin.None && _streaming && now - _lastDiagnosticsLogTick >= 10_000) {
+        if (_active != Origin.None && _streaming && now - _lastDiagnosticsLogTick >= DiagnosticsIntervalMs) {
           _lastDiagnosticsLogTick = now; LogVideoDiagnosticsLocked();
         }
         ReviewHighFrameRateLocked(now);
@@ -199,9 +199,7 @@ public sealed partial class HostController {
         StopVideoCapture(); _pacer.Reset();
         Interlocked.Exchange(ref _lastVideoFrameTick, 0);
       }
-      const string lockStatus =
-        "Windows 已锁定；安全桌面不能由普通远控进程操作，解锁后会自动恢复。";
-      SetStatus(lockStatus);
+      SetStatus("Windows 已锁定；安全桌面不能由普通远控进程操作，解锁后会自动恢复。");
       SendHostNoticeLocked(
         HostNoticeSeverity.Blocking, HostNoticeCode.DisplayLocked,
         "Windows 已锁定；安全桌面不能被远程控制，请在电脑上解锁，解锁后画面会自动恢复。");
@@ -398,7 +396,7 @@ public sealed partial class HostController {
       if (_pendingPairing != null) return;
       var pendingHello = SafeDecode(() => Hello.Decode(reader));
       if (pendingHello == null) return;
-      if (pendingHello.ProtocolRevision != 15) {
+      if (pendingHello.ProtocolRevision != ProtocolRevision.Current) {
         // Fail closed before any persisted state or mDNS/QR refresh. mDNS is only discovery.
         _pendingChannel?.Send(MakeHelloAck(0, capabilities: 0));
         var stale = _pendingTcp;
@@ -420,8 +418,8 @@ public sealed partial class HostController {
       // Two senders: the deck (when completing a "Take over from iPhone #2" takeover) and us above
       // (when completing a reverse-PIN takeover). Both already validated the new pairing where they
       // could; this is the host-side commit point either way.
-      var takeoverDeckInfo = SafeDecode(() => TakeoverSession.Decode(reader));
-      if (takeoverDeckInfo is { Confirmed: false }) { ClearPendingSession(stop: true); return; }
+      var takeover = SafeDecode(() => TakeoverSession.Decode(reader));
+      if (takeover is { Confirmed: false }) { ClearPendingSession(stop: true); return; }
       if (_pendingHello == null) return;
       if (_active == Origin.None) ActivatePendingSession();
       else BeginPendingPairingLocked(false);
@@ -462,9 +460,9 @@ public sealed partial class HostController {
   // status frame (Version-mismatch ack or SessionBusy) actually flushes to the peer before the
   // socket drops. Without this, Stop() closed the connection synchronously after Send — usually
   // before TCP delivered the frame — and the deck saw a silent disconnect instead of the banner.
-  void CloseSoon(TcpTransport transport, int delayMs = 3000) => CloseSoon(transport.Stop, delayMs);
-  void CloseSoon(MessageChannel channel, int delayMs = 3000) => CloseSoon(channel.Stop, delayMs);
-  void CloseSoon(Action stop, int delayMs = 3000) {
+  void CloseSoon(TcpTransport transport, int delayMs = FlushCloseDelayMs) => CloseSoon(transport.Stop, delayMs);
+  void CloseSoon(MessageChannel channel, int delayMs = FlushCloseDelayMs) => CloseSoon(channel.Stop, delayMs);
+  void CloseSoon(Action stop, int delayMs = FlushCloseDelayMs) {
     Timer? tRef = null;
     var t = new Timer(_ => {
       stop();
