@@ -15,7 +15,6 @@ namespace MacPad.Host;
 
 internal sealed class MainForm : Form
 {
-    // --- Constructor member initializations.
     private readonly Icon _appIcon = LoadApplicationIcon();
     private readonly Icon _trayLightIcon = HostStatusIcon.Load(useLightInk: true);
     private readonly Icon _trayDarkIcon = HostStatusIcon.Load(useLightInk: false);
@@ -45,7 +44,7 @@ internal sealed class MainForm : Form
     private readonly HostSettings _settings = HostSettings.Load();
     private readonly DisplayResolutionController _displayResolution = new();
     private readonly List<ToolStripMenuItem> _captureItems = new();
-    private readonly MacPad.Host.Updates.HostUpdateMenu _updates;
+    private readonly HostUpdateMenu _updates;
     private readonly object _recoveryDebounceGate = new();
     private readonly HashSet<string> _pendingRecoveryReasons = new(StringComparer.Ordinal);
 
@@ -123,21 +122,21 @@ internal sealed class MainForm : Form
         };
         AddStackRow(panel, note);
 
-        TableLayoutPanel pinp = MakeVerticalStack();
-        pinp.BackColor = CardSurface;
-        pinp.Padding = new Padding(14, 10, 14, 12);
-        pinp.Margin = new Padding(0, 0, 0, 10);
-        AddStackRow(pinp, MakeSectionCaption("局域网配对", "连接保持期间也可以把这个 PIN 分享给新的设备"));
+        TableLayoutPanel lanCard = MakeVerticalStack();
+        lanCard.BackColor = CardSurface;
+        lanCard.Padding = new Padding(14, 10, 14, 12);
+        lanCard.Margin = new Padding(0, 0, 0, 10);
+        AddStackRow(lanCard, MakeSectionCaption("局域网配对", "连接保持期间也可以把这个 PIN 分享给新的设备"));
         _pin.Dock = DockStyle.Top;
         _pin.Margin = new Padding(0, 0, 0, 8);
-        AddStackRow(pinp, _pin);
-        AddStackRow(pinp, MakeCaption("IP 直连"));
+        AddStackRow(lanCard, _pin);
+        AddStackRow(lanCard, MakeCaption("IP 直连"));
         _lanEndpoint.Dock = DockStyle.Top;
         _lanEndpoint.Margin = new Padding(0);
-        AddStackRow(pinp, _lanEndpoint);
-        AddStackRow(panel, pinp);
+        AddStackRow(lanCard, _lanEndpoint);
+        AddStackRow(panel, lanCard);
 
-        GroupBox pub = new()
+        GroupBox publicShareGroup = new()
         {
             Text = "公网分享",
             Dock = DockStyle.Top,
@@ -150,19 +149,19 @@ internal sealed class MainForm : Form
             FlatStyle = FlatStyle.Flat
         };
 
-        pub.SuspendLayout();
-        TableLayoutPanel pubStack = MakeVerticalStack();
-        pubStack.BackColor = CardSurface;
-        pubStack.Padding = new Padding(4, 0, 4, 4);
-        AddStackRow(pubStack, MakeCaption("连接后仍可使用：把 Host ID 和连接码发给要配对的人"));
-        AddStackRow(pubStack, MakeCaption("Host ID"));
+        publicShareGroup.SuspendLayout();
+        TableLayoutPanel publicShareStack = MakeVerticalStack();
+        publicShareStack.BackColor = CardSurface;
+        publicShareStack.Padding = new Padding(4, 0, 4, 4);
+        AddStackRow(publicShareStack, MakeCaption("连接后仍可使用：把 Host ID 和连接码发给要配对的人"));
+        AddStackRow(publicShareStack, MakeCaption("Host ID"));
         _hostId.Dock = DockStyle.Top;
         _hostId.Margin = new Padding(0, 0, 0, 7);
-        AddStackRow(pubStack, _hostId);
-        AddStackRow(pubStack, MakeCaption("公网连接码 · 连接后仍保持可用"));
+        AddStackRow(publicShareStack, _hostId);
+        AddStackRow(publicShareStack, MakeCaption("公网连接码 · 连接后仍保持可用"));
         _code.Dock = DockStyle.Top;
         _code.Margin = new Padding(0, 0, 0, 8);
-        AddStackRow(pubStack, _code);
+        AddStackRow(publicShareStack, _code);
         _copyConnectionInfo.AutoSize = true;
         _copyConnectionInfo.Dock = DockStyle.Top;
         _copyConnectionInfo.MinimumSize = new Size(180, 32);
@@ -173,15 +172,15 @@ internal sealed class MainForm : Form
         _copyConnectionInfo.FlatAppearance.BorderColor = Color.FromArgb(58, 78, 108);
         _copyConnectionInfo.FlatAppearance.MouseOverBackColor = Color.FromArgb(38, 58, 85);
         _copyConnectionInfo.Click += (_, _) => CopyConnectionInfo();
-        AddStackRow(pubStack, _copyConnectionInfo);
+        AddStackRow(publicShareStack, _copyConnectionInfo);
         _copyFeedback.AutoSize = true;
         _copyFeedback.Dock = DockStyle.Fill;
         _copyFeedback.Margin = new Padding(0, 0, 0, 4);
-        AddStackRow(pubStack, _copyFeedback);
-        Label pubh = MakeCaption("在 iPad / iPhone 的“添加电脑”中粘贴。只分享给你信任的人。");
-        AddStackRow(pubStack, pubh);
-        pub.Controls.Add(pubStack);
-        AddStackRow(panel, pub);
+        AddStackRow(publicShareStack, _copyFeedback);
+        Label pasteHint = MakeCaption("在 iPad / iPhone 的“添加电脑”中粘贴。只分享给你信任的人。");
+        AddStackRow(publicShareStack, pasteHint);
+        publicShareGroup.Controls.Add(publicShareStack);
+        AddStackRow(panel, publicShareGroup);
 
         _status.AutoSize = true;
         _status.Dock = DockStyle.Fill;
@@ -283,8 +282,7 @@ internal sealed class MainForm : Form
         menu.Items.Add(elevatedAutoStartItem);
         ToolStripMenuItem sleepMenu = new("睡眠与锁屏");
         List<ToolStripMenuItem> sleepItems = new();
-        ((List<(SleepPreventionMode Mode, string Text, string ToolTip, string Feedback)>)
-            new()
+        new List<(SleepPreventionMode Mode, string Text, string ToolTip, string Feedback)>
             {
                 (SleepPreventionMode.PreventSleep, "禁止电脑休眠", "阻止电脑自动休眠，允许屏幕熄灭和自动锁屏。笔记本请连接电源。",
                     "已禁止自动休眠：屏幕仍会熄灭，Windows 仍可能自动锁屏（锁屏后 Deck 无法操作）。合盖或手动休眠不受影响。"),
@@ -293,7 +291,7 @@ internal sealed class MainForm : Form
                 (SleepPreventionMode.SystemDefault, "跟随系统设置", "使用 Windows 的睡眠与锁屏设置；有 Deck 正在观看时仍保持唤醒。",
                     "已恢复 Windows 的睡眠与锁屏设置。")
             }
-        ).ForEach(choice =>
+        .ForEach(choice =>
         {
             ToolStripMenuItem item = new(choice.Text)
             {
@@ -324,13 +322,13 @@ internal sealed class MainForm : Form
         resolutionMenu.DropDownOpening += (_, _) => PopulateResolutionMenu(resolutionMenu);
         menu.Items.Add(resolutionMenu);
         ToolStripMenuItem captureMenu = new("屏幕采集方式");
-        ((List<(string Text, string Value)>)new()
+        new List<(string Text, string Value)>
         {
             ("自动（先图形捕获 WGC，再桌面复制 DDA）", "auto"),
             ("图形捕获 WGC（只在画面变化时出帧）", "wgc"),
             ("桌面复制 DDA（恒定帧率）", "dda"),
             ("GDI（兼容模式，最慢）", "gdi")
-        }).ForEach(choice =>
+        }.ForEach(choice =>
         {
             ToolStripMenuItem item = new(choice.Text)
             {
@@ -381,7 +379,7 @@ internal sealed class MainForm : Form
         menu.Items.Add(autoConsoleMoveItem);
         menu.Items.Add("导出诊断...", null, (_, _) => ExportDiagnostics());
         menu.Items.Add("反馈意见...", null, (_, _) => OpenFeedback());
-        _updates = new MacPad.Host.Updates.HostUpdateMenu(this, _settings, _tray, RequestExitForUpgrade);
+        _updates = new HostUpdateMenu(this, _settings, _tray, RequestExitForUpgrade);
         menu.Items.Add(_updates.Menu);
         menu.Items.Add("Quit", null, (_, _) => { _allowExit = true; _tray.Visible = false; Application.Exit(); });
         _tray.ContextMenuStrip = menu;
@@ -405,9 +403,9 @@ internal sealed class MainForm : Form
             ResizeComputerName();
             _copyConnectionInfo.Select();
         };
-        pubStack.ResumeLayout(false);
-        pub.ResumeLayout(false);
-        pinp.ResumeLayout(false);
+        publicShareStack.ResumeLayout(false);
+        publicShareGroup.ResumeLayout(false);
+        lanCard.ResumeLayout(false);
         panel.ResumeLayout(false);
         content.ResumeLayout(false);
         ResumeLayout(false);
@@ -693,8 +691,7 @@ internal sealed class MainForm : Form
         }
         foreach (DisplayResolutionDisplay display in catalog.Displays)
         {
-            string[] deviceParts = display.DeviceName.Split('\\');
-            string adapter = deviceParts[^1];
+            string adapter = display.DeviceName.Split('\\')[^1];
             string displayLabel = display.DisplayName + " (" + adapter + ")";
             ToolStripMenuItem displayMenu = new(
                 $"{displayLabel} · {display.CurrentMode.Width} × {display.CurrentMode.Height}".Replace("&", "&&"));

@@ -23,7 +23,7 @@ internal static class Program
         VelopackApp.Build().SetAutoApplyOnStartup(false).Run();
 
         var startInTray = Array.Exists(args,
-            argument => argument.Equals("--tray", StringComparison.OrdinalIgnoreCase));
+            argument => argument.Equals(AutoStart.TrayArgument, StringComparison.OrdinalIgnoreCase));
 
         using var singletonMutex = CreateSingletonMutex(out var wasCreated,
             out var activationEventName, out var upgradeEventName);
@@ -130,7 +130,7 @@ internal static class Program
         catch (IOException) { }
         catch (UnauthorizedAccessException) { }
 
-        if (!HostVersion.TryParseInstanceRecord(record, out var installedVersion, out var _))
+        if (!HostVersion.TryParseInstanceRecord(record, out var runningVersion, out _))
         {
             Log.Line("another MacPad Host without a version record is running; "
                 + HostVersion.Display + " cannot replace it");
@@ -140,14 +140,14 @@ internal static class Program
                 "MacPad Host", MessageBoxButtons.OK, MessageBoxIcon.Information);
             return RunningInstanceOutcome.Reveal;
         }
-        if (!HostVersion.RunningInstanceShouldYield(installedVersion, HostVersion.Current))
+        if (!HostVersion.RunningInstanceShouldYield(runningVersion, HostVersion.Current))
         {
-            Log.Line($"MacPad Host {HostVersion.Format(installedVersion)} is already running; "
+            Log.Line($"MacPad Host {HostVersion.Format(runningVersion)} is already running; "
                 + HostVersion.Display + " defers to it");
             return RunningInstanceOutcome.Reveal;
         }
 
-        Log.Line("MacPad Host " + HostVersion.Format(installedVersion)
+        Log.Line("MacPad Host " + HostVersion.Format(runningVersion)
             + " is running; asking it to exit for " + HostVersion.Display);
         if (!SignalExistingInstance(upgradeEventName)) return RunningInstanceOutcome.Reveal;
         bool acquired;
@@ -158,13 +158,13 @@ internal static class Program
         if (acquired)
         {
             Log.Line("took the singleton over from MacPad Host "
-                + HostVersion.Format(installedVersion));
+                + HostVersion.Format(runningVersion));
             return RunningInstanceOutcome.TookOver;
         }
 
         Log.Line("the older instance did not exit in time");
         if (!startInTray) MessageBox.Show(
-            $"旧版 MacPad Host {HostVersion.Format(installedVersion)} 未能及时退出。\n\n"
+            $"旧版 MacPad Host {HostVersion.Format(runningVersion)} 未能及时退出。\n\n"
             + $"请从托盘手动退出它，再启动 MacPad Host {HostVersion.Display}。",
             "MacPad Host", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         return RunningInstanceOutcome.Quit;

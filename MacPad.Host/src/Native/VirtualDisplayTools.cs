@@ -162,8 +162,7 @@ internal static class VirtualDisplayTools
                 break;
             }
 
-            var delay = (int)Math.Min(TopologyPollIntervalMilliseconds, topologyTimeoutMilliseconds - elapsed);
-            environment.Delay(delay);
+            environment.Delay((int)Math.Min(TopologyPollIntervalMilliseconds, topologyTimeoutMilliseconds - elapsed));
         }
 
         var errorSuffix = lastError is null ? "" : " 最后一次枚举错误：" + lastError + "。";

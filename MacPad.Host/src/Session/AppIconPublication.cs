@@ -5,8 +5,8 @@ using MacPad.Core;
 internal static class AppIconPublication
 {
     internal static bool IconsOnDemand(uint clientCapabilities, uint hostCapabilities) =>
-        (clientCapabilities & 64u) != 0 &&
-        (hostCapabilities & 64u) != 0;
+        (clientCapabilities & ClientCapabilities.AppIconsOnDemand) != 0 &&
+        (hostCapabilities & HostCapabilities.AppIconsOnDemand) != 0;
 
     internal static List<RunningAppInfo> Prepare(List<RunningAppInfo> apps, bool iconsOnDemand)
     {
@@ -24,13 +24,13 @@ internal static class AppIconPublication
     {
         var entries = new List<AppIconEntry>();
         var seen = new HashSet<string>(StringComparer.Ordinal);
-        foreach (var bundleId in requestedIds)
+        foreach (var appId in requestedIds)
         {
-            if (entries.Count >= 256) break;
-            if (!seen.Add(bundleId) || !announced(bundleId)) continue;
-            var png = iconFor(bundleId);
+            if (entries.Count >= RequestAppIcons.MaximumCount) break;
+            if (!seen.Add(appId) || !announced(appId)) continue;
+            var png = iconFor(appId);
             if (png is not { Length: > 0 }) continue;
-            entries.Add(new AppIconEntry(bundleId, AppIconHash.Of(png), png));
+            entries.Add(new AppIconEntry(appId, AppIconHash.Of(png), png));
         }
         return AppIcons.Batches(entries);
     }

@@ -17,7 +17,7 @@ internal sealed class HostNoticeCenter
     internal const long RepeatIntervalMs = 30000;
 
     /// <summary>The longest notice text, in UTF-8 bytes.</summary>
-    private const int MaxTextUtf8Bytes = 4096;
+    private const int MaxTextUtf8Bytes = HostNotice.MaximumTextBytes;
 
     private readonly Dictionary<HostNoticeCode, uint> _ids = [];
     private readonly Dictionary<HostNoticeCode, Shown> _showing = [];

@@ -11,7 +11,7 @@ internal sealed class VelopackUpdateBackend : IHostUpdateBackend
     public Task DownloadAsync(UpdateInfo update, Action<int> progress, CancellationToken cancellation)
         => _manager.DownloadUpdatesAsync(update, progress, cancellation);
     public void PrepareRestart(UpdateInfo update)
-        => _manager.WaitExitThenApplyUpdates(update.TargetFullRelease, silent: false, restart: true, restartArgs: ["--tray"]);
+        => _manager.WaitExitThenApplyUpdates(update.TargetFullRelease, silent: false, restart: true, restartArgs: [MacPad.Host.Session.AutoStart.TrayArgument]);
 }
 
 internal sealed class VerifiedUpdateManager : UpdateManager
