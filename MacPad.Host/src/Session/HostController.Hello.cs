@@ -62,7 +62,7 @@ public sealed partial class HostController
     private HelloAck MakeHelloAck(ushort udpPort, uint capabilities = AdvertisedCapabilities)
     {
         bool highFrameRateEligible = capabilities != 0 && HighFrameRateEligibleLocked;
-        return new HelloAck(CurrentDisplayCount, CodecSet.Hevc | CodecSet.H264, ExternalDisplayVideoPolicy.Width, ExternalDisplayVideoPolicy.Height, highFrameRateEligible ? (byte)HighFrameRatePolicy.HighFps : (byte)30, udpPort, ProtocolRevision.Current, "PC", capabilities);
+        return new HelloAck(CurrentDisplayCount, CodecSet.Hevc | CodecSet.H264, 1920, 1080, highFrameRateEligible ? (byte)HighFrameRatePolicy.HighFps : (byte)30, udpPort, ProtocolRevision.Current, "PC", capabilities);
     }
 
     private PairingStateMachine NewResponderLocked(Origin origin)
